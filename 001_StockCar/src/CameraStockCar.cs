@@ -1,7 +1,6 @@
 using System;
 using Microsoft.Xna.Framework;
 using Melradex;
-using Melradex.GameData;
 using Melradex.CarTrack;
 using Melradex.Menus3D;
 
