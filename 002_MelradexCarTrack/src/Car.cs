@@ -19,6 +19,19 @@ namespace Melradex.CarTrack
             public float Throttle { get; set; }
         }
 
+        /// <summary>Model axes (+X front, +Y left, +Z up) to the car's frame (Forward, Up, Right).</summary>
+        public static readonly Matrix ModelBase = Matrix.CreateRotationX(-MathHelper.PiOver2) * Matrix.CreateRotationY(MathHelper.PiOver2);
+
+        /// <summary>Shared by every car: the effect and the wheels (InitializeStatic).</summary>
+        protected static Effect effect;
+        protected static ModelMesh wheelMesh, wheelLowPolyMesh;
+        /// <summary>The specifications of every car model, by model id.</summary>
+        protected static CarSpecifications[] allSpecs;
+
+        /// <summary>The car's body colour, and where its textures are.</summary>
+        protected SolidTexture bodySolidColor;
+        protected string texturePath;
+
         static readonly List<Car> items = new List<Car>();
         public static List<Car> Items { get { return items; } }
         public static Point PlayerCarIDs { get; set; }
@@ -39,7 +52,7 @@ namespace Melradex.CarTrack
 
         public static void ResetSplitData() { }
 
-        public CarSpecifications Specs { get; protected set; }
+        public CarSpecifications Specs { get; internal set; }
         public int ID { get; protected set; }
         public int Rank { get; set; }
         public int Lap { get; protected set; }

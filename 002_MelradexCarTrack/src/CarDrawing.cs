@@ -8,6 +8,12 @@ namespace Melradex.CarTrack
     {
         public static Texture2D PaletteTexture { get; private set; }
 
+        /// <summary>
+        /// Called by the world step at the end of each step, once the buffer holds every car's
+        /// transforms and the camera: fills what drawing needs (visibility, low-poly choice, mesh instances).
+        /// </summary>
+        internal static void FillDisplayBuffer(DisplayData.Buffer buffer) { }
+
         public static void DrawCountersStartOfFrame() { }
         public void DrawMainBody(bool isColorPass, string technique) { }
         public void DrawNumberAndDecals(Matrix world, string technique) { }

@@ -46,6 +46,9 @@ namespace Melradex
         public bool DoHandleInput { get; protected set; }
         public ControlMode Control { get; set; }
 
+        /// <summary>Places the camera (the world step hands it the game camera's choice each step).</summary>
+        public void Update(PosLookAtUp posLookAtUp) { throw new NotImplementedException(); }
+
         public void EnableLookAround(float minDistance, float maxDistance) { throw new NotImplementedException(); }
         public void EnableCustom(Vector3 a, Vector3 b) { throw new NotImplementedException(); }
         public PosLookAtUp UpdateLookAroundPosition(Vector3 center, Vector3 forward, Vector3 right, Vector3 up) { throw new NotImplementedException(); }
