@@ -1,31 +1,344 @@
 using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
+
+[assembly: InternalsVisibleTo("StockCar.Tests")]
 
 namespace Melradex.CarTrack
 {
     public partial class Car
     {
-        public static Texture2D PaletteTexture { get; private set; }
+        /// <summary>Beyond this distance from the camera a car is drawn with its low-poly meshes and without decals.</summary>
+        internal const float LowPolyDistance = 5f;
+        /// <summary>Radius of the wheel mesh: the height of the wheels' centre and the travel of one radian of spin.</summary>
+        const float WheelRadius = 0.016f;
+        /// <summary>How far the front wheels turn at full steering.</summary>
+        static readonly float FrontWheelTurnMax = MathHelper.ToRadians(30);
+
+        static Texture2D paletteTexture;
+        /// <summary>The 16x16 colour cells that garniture, wheels and scenery take their colours from.</summary>
+        public static Texture2D PaletteTexture
+        {
+            get
+            {
+                if (paletteTexture == null)
+                    paletteTexture = MelradexGame.ContentManager.Load<Texture2D>("Textures/palette");
+                return paletteTexture;
+            }
+        }
+
+        // Written by the world step only: the wheels' turn about their axle, measured from the
+        // distance driven since the last step.
+        float wheelSpin;
+        Vector3 wheelSpinLastPosition;
 
         /// <summary>
         /// Called by the world step at the end of each step, once the buffer holds every car's
         /// transforms and the camera: fills what drawing needs (visibility, low-poly choice, mesh instances).
         /// </summary>
-        internal static void FillDisplayBuffer(DisplayData.Buffer buffer) { }
+        internal static void FillDisplayBuffer(DisplayData.Buffer buffer)
+        {
+            if (buffer.Wheel == null)
+                CreateMeshInstances(buffer);
 
-        public static void DrawCountersStartOfFrame() { }
-        public void DrawMainBody(bool isColorPass, string technique) { }
-        public void DrawNumberAndDecals(Matrix world, string technique) { }
-        public void DrawIcon(string technique, Matrix world, Matrix view, Matrix proj) { }
+            foreach (MeshInstance[] instances in new MeshInstance[][] { buffer.GarnitureOfEveryModel, buffer.GarnitureLowPolyOfEveryModel, buffer.LightsRearOfEveryModel })
+                foreach (MeshInstance m in instances)
+                    if (m != null)
+                        m.Worlds.Clear();
+            buffer.Wheel.Worlds.Clear();
+            buffer.WheelLowPoly.Worlds.Clear();
+
+            BoundingFrustum frustum = buffer.CamInfo == null ? null : buffer.CamInfo.Frustum;
+            Vector3 cameraPos = frustum == null ? Vector3.Zero : CameraPosition(frustum);
+
+            for (int i = 0; i < Items.Count; i++)
+            {
+                Car car = Items[i];
+                Vector3 pos = buffer.Positions[i];
+                car.UpdateWheelSpin(pos, buffer.WorldNotSuspended[i].Forward);
+
+                bool visible = frustum == null || frustum.Intersects(new BoundingSphere(pos, car.Specs.BoundingSphereRadius));
+                bool lowPoly = frustum != null && Vector3.Distance(pos, cameraPos) > LowPolyDistance;
+                buffer.IsVisible[i] = visible;
+                buffer.IsFarAwayLowPoly[i] = lowPoly;
+                if (!visible)
+                    continue;
+
+                Matrix body = car.BodyWorld(buffer.WorldSuspended[i]);
+                int model = car.Specs.ID;
+                MeshInstance garniture = (lowPoly ? buffer.GarnitureLowPolyOfEveryModel : buffer.GarnitureOfEveryModel)[model];
+                if (garniture != null)
+                    garniture.Worlds.Add(body);
+                if (buffer.LightsRearOfEveryModel[model] != null)
+                    buffer.LightsRearOfEveryModel[model].Worlds.Add(body);
+
+                Matrix frame = ModelBase * buffer.WorldNotSuspended[i];
+                for (int w = 0; w < 4; w++)
+                    (lowPoly ? buffer.WheelLowPoly : buffer.Wheel).Worlds.Add(car.WheelTransform(w, car.wheelSpin, car.FrontWheelAngle) * frame);
+            }
+        }
+
+        /// <summary>The camera's position: the point the view-projection sends to infinity.</summary>
+        static Vector3 CameraPosition(BoundingFrustum frustum)
+        {
+            Vector4 eye = Vector4.Transform(Vector4.UnitZ, Matrix.Invert(frustum.Matrix));
+            return new Vector3(eye.X, eye.Y, eye.Z) / eye.W;
+        }
+
+        static void CreateMeshInstances(DisplayData.Buffer buffer)
+        {
+            int models = allSpecs.Length;
+            buffer.GarnitureOfEveryModel = new MeshInstance[models];
+            buffer.GarnitureLowPolyOfEveryModel = new MeshInstance[models];
+            buffer.LightsRearOfEveryModel = new MeshInstance[models];
+            for (int m = 0; m < models; m++)
+            {
+                if (allSpecs[m] == null)
+                    continue;
+                ModelMesh garniture = FindMesh(allSpecs[m].meshMainBody, "GARNITURE");
+                buffer.GarnitureOfEveryModel[m] = MeshInstance.Of(garniture, effect);
+                buffer.GarnitureLowPolyOfEveryModel[m] = MeshInstance.Of(FindMesh(allSpecs[m].meshMainBody, "GARNITURE_LOWPOLY") ?? garniture, effect);
+                buffer.LightsRearOfEveryModel[m] = MeshInstance.Of(FindMesh(allSpecs[m].meshMainBody, "LIGHTS_REAR"), effect);
+            }
+            buffer.WheelLowPoly = new MeshInstance(wheelLowPolyMesh, effect);
+            // Set last: a buffer with a Wheel has all its instances.
+            buffer.Wheel = new MeshInstance(wheelMesh, effect);
+        }
+
+        /// <summary>The mesh called name in the model that holds mesh, or null.</summary>
+        static ModelMesh FindMesh(ModelMesh mesh, string name)
+        {
+            ModelBone root = mesh.ParentBone;
+            while (root.Parent != null)
+                root = root.Parent;
+            Stack<ModelBone> bones = new Stack<ModelBone>();
+            bones.Push(root);
+            while (bones.Count > 0)
+            {
+                ModelBone bone = bones.Pop();
+                foreach (ModelMesh m in bone.Meshes)
+                    if (m.Name == name)
+                        return m;
+                foreach (ModelBone child in bone.Children)
+                    bones.Push(child);
+            }
+            return null;
+        }
+
+        void UpdateWheelSpin(Vector3 position, Vector3 forward)
+        {
+            float travel = Vector3.Dot(position - this.wheelSpinLastPosition, forward);
+            this.wheelSpinLastPosition = position;
+            // A jump (back to the grid) does not turn the wheels.
+            if (Math.Abs(travel) < 1f)
+                this.wheelSpin = (this.wheelSpin + travel / WheelRadius) % MathHelper.TwoPi;
+        }
+
+        /// <summary>The front wheels' angle about the car's up axis, from the driver's steering (positive turns left).</summary>
+        float FrontWheelAngle
+        {
+            get { return this.WantedInput == null ? 0 : -MathHelper.Clamp(this.WantedInput.Steer + this.WantedInput.SteerDigital, -1, 1) * FrontWheelTurnMax; }
+        }
+
+        /// <summary>
+        /// Wheel w (0, 1 front left and right, 2, 3 rear) in model space: turned by spin about its
+        /// axle, the front ones steered, at the wheel offsets of the car's model.
+        /// </summary>
+        Matrix WheelTransform(int w, float spin, float steer)
+        {
+            bool front = w < 2;
+            float lateral = (w % 2 == 0 ? 1 : -1) * (front ? this.Specs.Offset_Lateral_Wheel.X : this.Specs.Offset_Lateral_Wheel.Y);
+            Vector3 offset = new Vector3((front ? 1 : -1) * this.Specs.Offset_CenterModel_to_FrontAxisPivot, lateral, WheelRadius);
+            return Matrix.CreateRotationY(spin) * Matrix.CreateRotationZ(front ? steer : 0) * Matrix.CreateTranslation(offset);
+        }
+
+        /// <summary>Model space to world for the body and what rides on it, the car's frame being world.</summary>
+        Matrix BodyWorld(Matrix world)
+        {
+            return ModelBase * this.Specs.TranslationAdjust * world;
+        }
+
+        /// <summary>The body colour: the paint shop's for the player's car, the car's own for the others.</summary>
+        Texture2D BodyColor
+        {
+            get { return this.ID == PlayerCarIDs.X ? RaceLogic.Instance.GarageColor(this.Specs.ID) : this.bodySolidColor.Texture; }
+        }
+
+        /// <summary>Start of a drawing pass: the draw buffer gets its mesh instances if the world step has not made them yet.</summary>
+        public static void DrawCountersStartOfFrame()
+        {
+            if (DisplayData.CurrentDraw.Wheel == null)
+                CreateMeshInstances(DisplayData.CurrentDraw);
+        }
+
+        /// <summary>The body (low-poly when far) in the car's colour, unless the car is out of view.</summary>
+        public void DrawMainBody(bool isColorPass, string technique)
+        {
+            DisplayData.Buffer buffer = DisplayData.CurrentDraw;
+            if (!buffer.IsVisible[this.ID])
+                return;
+            if (isColorPass)
+                effect.Parameters["Texture"].SetValue(this.BodyColor);
+            Camera3D camera = MelradexGame.Instance.Camera;
+            MeshInstance.DrawMesh(buffer.IsFarAwayLowPoly[this.ID] ? this.Specs.meshMainLowPoly : this.Specs.meshMainBody,
+                effect, technique, this.BodyWorld(buffer.WorldSuspended[this.ID]), camera.View, camera.Proj);
+            effect.Parameters["Texture"].SetValue(PaletteTexture);
+        }
+
+        /// <summary>The car's number on the doors and the roof, and its roof decal, at the car's frame world.</summary>
+        public void DrawNumberAndDecals(Matrix world, string technique)
+        {
+            Camera3D camera = MelradexGame.Instance.Camera;
+            this.DrawDecals(this.BodyWorld(world), camera.View, camera.Proj, technique);
+        }
+
+        /// <summary>The whole car, world applied directly to the model (for the icons).</summary>
+        public void DrawIcon(string technique, Matrix world, Matrix view, Matrix proj)
+        {
+            ModelMesh body = this.Specs.meshMainBody;
+            effect.Parameters["Texture"].SetValue(this.BodyColor);
+            MeshInstance.DrawMesh(body, effect, technique, world, view, proj);
+            effect.Parameters["Texture"].SetValue(PaletteTexture);
+            foreach (string name in new string[] { "GARNITURE", "LIGHTS_REAR" })
+            {
+                ModelMesh mesh = FindMesh(body, name);
+                if (mesh != null)
+                    MeshInstance.DrawMesh(mesh, effect, technique, world, view, proj);
+            }
+            for (int w = 0; w < 4; w++)
+                MeshInstance.DrawMesh(wheelMesh, effect, technique, this.WheelTransform(w, 0, 0) * world, view, proj);
+            this.DrawDecals(world, view, proj, technique);
+        }
+
+        /// <summary>Textured quads just off the body's surfaces (model space through modelWorld), alpha blended.</summary>
+        void DrawDecals(Matrix modelWorld, Matrix view, Matrix proj, string technique)
+        {
+            RaceLogic race = RaceLogic.Instance;
+            bool player = this.ID == PlayerCarIDs.X;
+            Texture2D number = player ? race.GarageNumber(this.Specs.ID) : CarNumber.Textures[race.NamesAndNumbers[this.ID].Number];
+            Texture2D roof = player ? race.GarageDecalTop(this.Specs.ID) : Decals.TexturesTop[race.NamesAndNumbers[this.ID].DecalRoof];
+
+            BoundingBox box = this.Specs.boundingBoxData.OriginalBox;
+            Vector3 size = box.Max - box.Min;
+            const float lift = 0.0008f;
+            float roofX = MathHelper.Lerp(box.Min.X, box.Max.X, 0.42f);
+            float numberWidth = size.Y * 0.55f, numberHeight = numberWidth * CarNumber.Size.Y / CarNumber.Size.X;
+            float decal = size.Y * 0.3f;
+            Vector3 doorZ = Vector3.UnitZ * MathHelper.Lerp(box.Min.Z, box.Max.Z, 0.45f);
+
+            GraphicsDevice device = effect.GraphicsDevice;
+            BlendState blend = device.BlendState;
+            RasterizerState rasterizer = device.RasterizerState;
+            device.BlendState = BlendState.AlphaBlend;
+            device.RasterizerState = RasterizerState.CullNone;
+            effect.CurrentTechnique = effect.Techniques[technique];
+            effect.Parameters["World"].SetValue(modelWorld);
+            effect.Parameters["View"].SetValue(view);
+            effect.Parameters["Projection"].SetValue(proj);
+
+            // On the roof, read from behind: the number ahead, the decal on its background behind.
+            Vector3 roofCenter = new Vector3(roofX, (box.Min.Y + box.Max.Y) / 2, box.Max.Z + lift);
+            DrawQuad(number, roofCenter + Vector3.UnitX * numberHeight, -Vector3.UnitY, Vector3.UnitX, numberWidth, numberHeight);
+            DrawQuad(Decals.Background, roofCenter - Vector3.UnitX * decal * 0.7f, -Vector3.UnitY, Vector3.UnitX, decal, decal);
+            DrawQuad(roof, roofCenter - Vector3.UnitX * decal * 0.7f + Vector3.UnitZ * lift, -Vector3.UnitY, Vector3.UnitX, decal, decal);
+            // On the doors, read from each side.
+            Vector3 door = new Vector3((box.Min.X + box.Max.X) / 2, 0, 0) + doorZ;
+            DrawQuad(number, door + Vector3.UnitY * (box.Max.Y + lift), -Vector3.UnitX, Vector3.UnitZ, numberWidth * 1.3f, numberHeight * 1.3f);
+            DrawQuad(number, door + Vector3.UnitY * (box.Min.Y - lift), Vector3.UnitX, Vector3.UnitZ, numberWidth * 1.3f, numberHeight * 1.3f);
+
+            device.BlendState = blend;
+            device.RasterizerState = rasterizer;
+            effect.Parameters["Texture"].SetValue(PaletteTexture);
+        }
+
+        static readonly VertexPositionNormalTexture[] quad = new VertexPositionNormalTexture[6];
+
+        /// <summary>One texture on a width x height rectangle at center, its image's right and up along right and up.</summary>
+        static void DrawQuad(Texture2D texture, Vector3 center, Vector3 right, Vector3 up, float width, float height)
+        {
+            Vector3 normal = Vector3.Cross(right, up);
+            right *= width / 2;
+            up *= height / 2;
+            VertexPositionNormalTexture topLeft = new VertexPositionNormalTexture(center - right + up, normal, Vector2.Zero);
+            VertexPositionNormalTexture topRight = new VertexPositionNormalTexture(center + right + up, normal, Vector2.UnitX);
+            VertexPositionNormalTexture bottomLeft = new VertexPositionNormalTexture(center - right - up, normal, Vector2.UnitY);
+            VertexPositionNormalTexture bottomRight = new VertexPositionNormalTexture(center + right - up, normal, Vector2.One);
+            quad[0] = topLeft; quad[1] = topRight; quad[2] = bottomLeft;
+            quad[3] = bottomLeft; quad[4] = topRight; quad[5] = bottomRight;
+            effect.Parameters["Texture"].SetValue(texture);
+            foreach (EffectPass pass in effect.CurrentTechnique.Passes)
+            {
+                pass.Apply();
+                effect.GraphicsDevice.DrawUserPrimitives(PrimitiveType.TriangleList, quad, 0, 2);
+            }
+        }
     }
 
     /// <summary>One mesh drawn at the transform of every car that shows it.</summary>
     public class MeshInstance
     {
+        /// <summary>Triangles drawn through mesh instances since the game last reset it.</summary>
         public static int PrimitiveCount { get; set; }
 
-        public void Draw(string technique) { }
-        public void Draw(string technique, bool b, Vector3 v) { }
+        readonly ModelMesh mesh;
+        readonly Effect effect;
+        /// <summary>The world matrices of the cars that show the mesh this step.</summary>
+        internal readonly List<Matrix> Worlds = new List<Matrix>();
+
+        internal MeshInstance(ModelMesh mesh, Effect effect)
+        {
+            this.mesh = mesh;
+            this.effect = effect;
+        }
+
+        /// <summary>An instance of mesh, or null when the model has no such mesh.</summary>
+        internal static MeshInstance Of(ModelMesh mesh, Effect effect)
+        {
+            return mesh == null ? null : new MeshInstance(mesh, effect);
+        }
+
+        public void Draw(string technique)
+        {
+            this.Draw(technique, false, Vector3.Zero);
+        }
+
+        /// <summary>Draws the mesh at each stored matrix in the palette's colours; lit, it is lit from lightDirection (rear lights facing the camera).</summary>
+        public void Draw(string technique, bool lit, Vector3 lightDirection)
+        {
+            if (this.Worlds.Count == 0)
+                return;
+            EffectParameter light = this.effect.Parameters["LightDirection"];
+            Vector3 previousLight = light.GetValueVector3();
+            if (lit && lightDirection != Vector3.Zero)
+                light.SetValue(Vector3.Normalize(lightDirection));
+            this.effect.Parameters["Texture"].SetValue(Car.PaletteTexture);
+            Camera3D camera = MelradexGame.Instance.Camera;
+            foreach (Matrix world in this.Worlds)
+                DrawMesh(this.mesh, this.effect, technique, world, camera.View, camera.Proj);
+            light.SetValue(previousLight);
+        }
+
+        /// <summary>Draws every part of mesh with effect's technique (and the effect's current texture).</summary>
+        internal static void DrawMesh(ModelMesh mesh, Effect effect, string technique, Matrix world, Matrix view, Matrix proj)
+        {
+            GraphicsDevice device = effect.GraphicsDevice;
+            effect.CurrentTechnique = effect.Techniques[technique];
+            effect.Parameters["World"].SetValue(world);
+            effect.Parameters["View"].SetValue(view);
+            effect.Parameters["Projection"].SetValue(proj);
+            foreach (ModelMeshPart part in mesh.MeshParts)
+            {
+                device.SetVertexBuffer(part.VertexBuffer);
+                device.Indices = part.IndexBuffer;
+                foreach (EffectPass pass in effect.CurrentTechnique.Passes)
+                {
+                    pass.Apply();
+                    device.DrawIndexedPrimitives(PrimitiveType.TriangleList, part.VertexOffset, part.StartIndex, part.PrimitiveCount);
+                }
+                PrimitiveCount += part.PrimitiveCount;
+            }
+        }
     }
 }

@@ -33,5 +33,6 @@ namespace Melradex.CarTrack
         public float Offset_CenterModel_to_PitchPivot { get; private set; }
         public float Offset_CenterModel_to_FrontAxisPivot { get; private set; }
         public Vector2 Offset_Lateral_Wheel { get; private set; }
+        public Matrix TranslationAdjust { get; private set; }
     }
 }

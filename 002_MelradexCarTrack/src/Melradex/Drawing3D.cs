@@ -8,6 +8,7 @@ namespace Melradex
     public class SolidTexture
     {
         public SolidTexture(Color color) { throw new NotImplementedException(); }
+        public Texture2D Texture { get; private set; }
         public static void Initialize() { throw new NotImplementedException(); }
     }
 
