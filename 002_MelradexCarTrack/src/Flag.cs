@@ -58,7 +58,7 @@ namespace Melradex.CarTrack
 
                 // Two triangles for each of the 99×99 grid cells: 19,602 triangles and 58,806
                 // indices.
-                FlagAnimated.indices = new IndexBuffer(MelradexGame.Draw2D.Device, typeof(int), (100 - 1) * (100 - 1) * 2 * 3, BufferUsage.None);
+                FlagAnimated.indices = new IndexBuffer(MelradexGame.Draw2D.Device, IndexElementSize.ThirtyTwoBits, (100 - 1) * (100 - 1) * 2 * 3, BufferUsage.None);
 
                 var myindices = new int[FlagAnimated.indices.IndexCount];
                 FlagAnimated.primitiveCount = FlagAnimated.indices.IndexCount / 3;

@@ -660,7 +660,7 @@ namespace Melradex.CarTrack
                         typeof(VertexPositionNormalTexture), barrierVertices.Count, BufferUsage.None);
                     BarrierVertexBuffer.SetData(barrierVertices.ToArray());
                     BarrierIndexBuffer = new IndexBuffer(MelradexGame.Draw2D.Device,
-                        typeof(int), barrierIndices.Count, BufferUsage.None);
+                        IndexElementSize.ThirtyTwoBits, barrierIndices.Count, BufferUsage.None);
                     BarrierIndexBuffer.SetData(barrierIndices.ToArray());
                     BarrierVerticesCount = barrierVertices.Count;
                     BarrierPrimitivesCount = barrierIndices.Count / 3;
