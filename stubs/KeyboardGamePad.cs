@@ -1,0 +1,36 @@
+// Stand-in for the Xbox 360 controller, which the game is played with: when MonoGame sees no game pad
+// on pad one, the game reads this pad built from the keyboard instead. Real pads keep working.
+// Keys: arrows = left stick and D-pad, Enter = A, Escape = B, X = X, Y = Y, Space = Start,
+// Backspace = Back, Q / E = left / right shoulder, Z / C = left / right trigger, I/J/K/L = right stick.
+using System.Collections.Generic;
+
+namespace Microsoft.Xna.Framework.Input
+{
+    public static class KeyboardGamePad
+    {
+        static readonly Keys[] keys = { Keys.Enter, Keys.Escape, Keys.X, Keys.Y, Keys.Space, Keys.Back, Keys.Q, Keys.E,
+            Keys.Up, Keys.Down, Keys.Left, Keys.Right };
+        static readonly Buttons[] buttons = { Buttons.A, Buttons.B, Buttons.X, Buttons.Y, Buttons.Start, Buttons.Back,
+            Buttons.LeftShoulder, Buttons.RightShoulder, Buttons.DPadUp, Buttons.DPadDown, Buttons.DPadLeft, Buttons.DPadRight };
+
+        /// <summary>The state of a connected pad whose buttons, sticks and triggers are keys held now.</summary>
+        public static GamePadState GetState()
+        {
+            KeyboardState k = Keyboard.GetState();
+            List<Buttons> down = new List<Buttons>();
+            for (int i = 0; i < keys.Length; i++)
+            {
+                if (k.IsKeyDown(keys[i]))
+                    down.Add(buttons[i]);
+            }
+
+            return new GamePadState(Axes(k, Keys.Left, Keys.Right, Keys.Down, Keys.Up), Axes(k, Keys.J, Keys.L, Keys.K, Keys.I),
+                k.IsKeyDown(Keys.Z) ? 1f : 0f, k.IsKeyDown(Keys.C) ? 1f : 0f, down.ToArray());
+        }
+
+        static Vector2 Axes(KeyboardState k, Keys left, Keys right, Keys down, Keys up)
+        {
+            return new Vector2((k.IsKeyDown(right) ? 1f : 0f) - (k.IsKeyDown(left) ? 1f : 0f), (k.IsKeyDown(up) ? 1f : 0f) - (k.IsKeyDown(down) ? 1f : 0f));
+        }
+    }
+}
