@@ -61,7 +61,7 @@ namespace Melradex.Menus3D
             this.CallbackID = callbackID;
             this.Name = name;
             this.Visible = true;
-            this.PositionY = 0.5f;
+            this.PositionY = 0.55f;
             this.settings = new Menu3DItemSettings(Menu3DManager.ItemWidth, Menu3DManager.ItemHeight);
             lock (all)
                 all.Add(this);
@@ -170,7 +170,7 @@ namespace Melradex.Menus3D
                 return;
             Vector2 size = font.MeasureString(text);
             float scale = Math.Min(area.Height * 0.75f / font.LineSpacing, area.Width * 0.9f / Math.Max(1f, size.X));
-            scale = Math.Min(scale, 1.5f);
+            scale = Math.Min(scale, 1f);
             float x = alignLeft ? area.X + size.X * scale / 2 : area.Center.X;
             MelradexGame.Draw2D.DrawStringOutlined(text, font, new Vector2(x, area.Center.Y), color, scale, 2);
         }

@@ -22,7 +22,7 @@ namespace Melradex.Menus3D
             get
             {
                 int w = (int)(this.settings.Width * this.valueWidth);
-                return new Rectangle(this.settings.Width - w - Menu3DManager.BorderWidth * 4, 0, w, this.settings.Height);
+                return new Rectangle(this.settings.Width - w - Menu3DManager.BorderWidth * 2, 0, w, this.settings.Height);
             }
         }
 
@@ -30,8 +30,9 @@ namespace Melradex.Menus3D
         {
             Rectangle value = this.ValueArea;
             this.DrawText(this.Name, MelradexGame.Draw2D.Font, new Rectangle(0, 0, value.X, this.settings.Height), Color.White, false);
-            this.DrawText("<", MelradexGame.Draw2D.Font, new Rectangle(value.X - 20, 0, 20, value.Height), Color.Gold, false);
-            this.DrawText(">", MelradexGame.Draw2D.Font, new Rectangle(value.Right, 0, 20, value.Height), Color.Gold, false);
+            this.DrawText("<", MelradexGame.Draw2D.Font, new Rectangle(value.X, 0, 24, value.Height), Color.Gold, false);
+            this.DrawText(">", MelradexGame.Draw2D.Font, new Rectangle(value.Right - 24, 0, 24, value.Height), Color.Gold, false);
+            value.Inflate(-24, 0);
             this.DrawValue(value);
         }
 

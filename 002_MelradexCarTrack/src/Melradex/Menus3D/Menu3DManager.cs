@@ -71,6 +71,11 @@ namespace Melradex.Menus3D
         internal static float FrameSeconds;
         internal static readonly List<Menu3DOverlay> Overlays = new List<Menu3DOverlay>();
 
+        /// <summary>
+        /// Turns the panel model to the screen (x right, y up, facing +z): its -Y face to the viewer,
+        /// its X to the right and its Z up (the built model has the texture's top, V = 0, at Z = 0.5).
+        /// </summary>
+        static readonly Matrix PanelToScreen = Matrix.CreateRotationX(-MathHelper.PiOver2);
         static readonly Vector3 SelectedColor = new Vector3(1f, 0.8f, 0.3f);
         static readonly Vector3 NormalColor = new Vector3(0.85f);
         const float MenuTransitionSeconds = 0.35f;
@@ -357,12 +362,14 @@ namespace Melradex.Menus3D
                 Menu menu = this.menus[m];
                 if (menu.Transition <= 0)
                     continue;
+                // The panels come in one after the other over the first half of the transition.
+                int drawn = 0;
                 for (int i = 0; i < menu.Items.Count; i++)
                 {
                     Menu3DItem item = menu.Items[i];
                     if (!item.Visible || item.IsSeparator)
                         continue;
-                    float t = Utils.clampRatio(menu.Transition * 2 - (float)i / menu.Items.Count);
+                    float t = Utils.clampRatio(menu.Transition * 2 - drawn++ / (float)menu.Items.Count);
                     item.DrawPass(t, item.Transition, m == this.focus && i == menu.Selection);
                     item.DrawAdditional(t, item.Transition, SelectedColor);
                 }
@@ -409,7 +416,7 @@ namespace Melradex.Menus3D
             Vector2 centre = new Vector2(s.GapPixelStartX + s.Scale.X / 2 - (1 - t) * s.PosLeftMax, item.PositionY * ScreenSize.Y);
             float angle = s.RotateLeft ? (1 - t) * MathHelper.PiOver2 : 0;
 
-            this.effect.World = this.panelBone * Matrix.CreateScale(s.Scale * scale) * Matrix.CreateRotationX(-MathHelper.PiOver2)
+            this.effect.World = this.panelBone * Matrix.CreateScale(s.Scale * scale) * PanelToScreen
                 * Matrix.CreateRotationY(angle) * Matrix.CreateTranslation(centre.X, -centre.Y, 0);
             this.effect.Texture = item.Texture;
             this.effect.DiffuseColor = s.ColorOverriden ?? Vector3.Lerp(NormalColor, SelectedColor, itemTransition);
@@ -417,7 +424,7 @@ namespace Melradex.Menus3D
 
             device.BlendState = BlendState.AlphaBlend;
             device.DepthStencilState = DepthStencilState.None;
-            device.RasterizerState = RasterizerState.CullNone;
+            device.RasterizerState = RasterizerState.CullCounterClockwise;
             device.SamplerStates[0] = SamplerState.LinearClamp;
             device.SetVertexBuffer(this.panel.VertexBuffer);
             device.Indices = this.panel.IndexBuffer;

@@ -1,0 +1,142 @@
+using System.Collections.Generic;
+using System.Reflection;
+using Melradex;
+using Melradex.CarTrack;
+using Melradex.Menus3D;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
+using Xunit;
+using ItemID = StockCar.UI.Menus.ItemID;
+using PressOrRelease = Melradex.Utils.Input.PressOrRelease;
+
+namespace StockCar.Tests
+{
+    /// <summary>
+    /// The menus as the player goes through them: keys held on the keyboard stand-in for the pad,
+    /// and pad presses handed to Menu3DManager as Input does. Each test ends on the main menu.
+    /// </summary>
+    [Collection("Game")]
+    public class MenusTests
+    {
+        readonly GameFixture fixture;
+
+        public MenusTests(GameFixture fixture)
+        {
+            this.fixture = fixture;
+            this.fixture.Run(() => Microsoft.Xna.Framework.GamerServices.Guide.SimulateTrialMode = true);
+            if (!this.fixture.Run(() => Statics.input.PadIndexFound))
+            {
+                Assert.Equal(0, this.fixture.Run(() => Menu3DManager.Instance.FocusID));
+                this.Hold(Keys.Enter);
+                Assert.True(this.fixture.Run(() => Statics.input.PadIndexFound && Statics.input.PlayerIndex == PlayerIndex.One));
+            }
+            Assert.Equal((int)ItemID.MainRace, this.Selected);
+        }
+
+        /// <summary>The keys MonoGame reads for Keyboard.GetState (what the window's key events fill).</summary>
+        static List<Keys> KeysDown
+        {
+            get { return (List<Keys>)typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null); }
+        }
+
+        /// <summary>Holds the key down for a frame, then lets it go.</summary>
+        void Hold(Keys key)
+        {
+            this.fixture.Run(() => KeysDown.Add(key));
+            this.fixture.Frames(2);
+            this.fixture.Run(() => KeysDown.Remove(key));
+            this.fixture.Frames(2);
+        }
+
+        void Press(Buttons button)
+        {
+            this.fixture.Run(() => Menu3DManager.Instance.HandleInput(button, PressOrRelease.Press));
+        }
+
+        void Stick(float x, float y)
+        {
+            this.fixture.Run(() =>
+            {
+                Menu3DManager.Instance.HandleInput(new Vector2(x, y));
+                Menu3DManager.Instance.HandleInput(Vector2.Zero);
+            });
+        }
+
+        int Selected { get { return this.fixture.Run(() => Menu3DManager.Instance.CurrentMenuSelectionCallbackID); } }
+
+        [Fact]
+        public void TrackListThenRaceSettingsThenBackWithB()
+        {
+            this.Press(Buttons.A);
+            Assert.Equal(1000, this.Selected);
+            this.Press(Buttons.A);
+            Assert.Equal((int)ItemID.RaceLaunch, this.Selected);
+
+            // Down past the separator and START POSITION to LAPS; right changes it, left brings it back.
+            int laps = this.fixture.Run(() => RaceLogic.Instance.SettingLapCount.Value);
+            this.Stick(0, -1);
+            this.Stick(0, -1);
+            this.Stick(1, 0);
+            Assert.Equal((laps + 1) % RaceLogic.LapCountChoices.Count, this.fixture.Run(() => RaceLogic.Instance.SettingLapCount.Value));
+            this.Stick(-1, 0);
+            Assert.Equal(laps, this.fixture.Run(() => RaceLogic.Instance.SettingLapCount.Value));
+
+            this.Press(Buttons.B);
+            Assert.Equal(1000, this.Selected);
+            this.Press(Buttons.B);
+            Assert.Equal((int)ItemID.MainRace, this.Selected);
+            this.Press(Buttons.B);
+            Assert.Equal((int)ItemID.MainRace, this.Selected);
+        }
+
+        [Fact]
+        public void OnlyTheFirstTrackInTrial()
+        {
+            this.Press(Buttons.A);
+            this.Stick(0, -1);
+            Assert.Equal(1001, this.Selected);
+            this.Press(Buttons.A);
+            Assert.Equal(1001, this.Selected);
+            Assert.Equal(0, this.fixture.Run(() => RaceLogic.Instance.SettingRaceTrack.Value));
+            this.Press(Buttons.B);
+        }
+
+        [Fact]
+        public void ExitThenNoBackToTheMainMenu()
+        {
+            // Up from the first item goes round to the last: EXIT.
+            this.Stick(0, 1);
+            Assert.Equal((int)ItemID.MainExit, this.Selected);
+            this.Press(Buttons.A);
+            Assert.Equal((int)ItemID.ConfirmQuitYes, this.Selected);
+            Assert.True(this.fixture.Run(() => Menu3DManager.Instance.ModeDemo));
+            this.Stick(0, -1);
+            this.Press(Buttons.A);
+            Assert.Equal((int)ItemID.MainRace, this.Selected);
+        }
+
+        [Fact]
+        public void PauseAndResumeDuringARace()
+        {
+            this.Press(Buttons.A);
+            this.Press(Buttons.A);
+            this.Press(Buttons.A);
+            Assert.True(this.fixture.FramesUntil(() => !Menu3DManager.Instance.Active && !RaceLogic.Instance.PlayingFadeToBlack, 600));
+            Assert.False(this.fixture.Run(() => Menu3DManager.Instance.ModeDemo));
+
+            this.Hold(Keys.Space);
+            Assert.True(this.fixture.Run(() => Menu3DManager.Instance.Active && UI.Menus.FocusIsOnPauseMenu && !MelradexGame.UpdateGameplay));
+            this.Hold(Keys.Escape);
+            Assert.False(this.fixture.Run(() => Menu3DManager.Instance.Active));
+
+            // Back to the main menu: pause, MAIN MENU, and the fade.
+            this.Hold(Keys.Space);
+            this.Stick(0, -1);
+            this.Stick(0, -1);
+            Assert.Equal((int)ItemID.PauseMainMenu, this.Selected);
+            this.Press(Buttons.A);
+            Assert.True(this.fixture.FramesUntil(() => Menu3DManager.Instance.CurrentMenuSelectionCallbackID == (int)ItemID.MainRace
+                && !RaceLogic.Instance.PlayingFadeToBlack, 600));
+        }
+    }
+}
