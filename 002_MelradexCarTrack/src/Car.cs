@@ -26,7 +26,7 @@ namespace Melradex.CarTrack
         protected static Effect effect;
         protected static ModelMesh wheelMesh, wheelLowPolyMesh;
         /// <summary>The specifications of every car model, by model id.</summary>
-        protected static CarSpecifications[] allSpecs;
+        protected internal static CarSpecifications[] allSpecs;
 
         /// <summary>The car's body colour, and where its textures are.</summary>
         protected SolidTexture bodySolidColor;

@@ -12,10 +12,13 @@ namespace Melradex
     {
         static string path;
 
+        /// <summary>
+        /// Only names the file: the folder is made by the first Save, so a folder that cannot be
+        /// written never stops the game from starting.
+        /// </summary>
         public static void Initialize(string name)
         {
-            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "StockCar");
-            Directory.CreateDirectory(folder);
+            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "StockCar");
             path = Path.Combine(folder, name + ".sav");
         }
 
@@ -47,19 +50,32 @@ namespace Melradex
             }
         }
 
+        /// <summary>
+        /// Writes a new file beside the old one, then puts it in its place, so a save cut short
+        /// (the game quits while the save thread writes) leaves the previous save whole. A file
+        /// that cannot be written is given up without an exception: SaveLoad would otherwise
+        /// never save again.
+        /// </summary>
         public static void Save(byte[][] data)
         {
             lock (typeof(Storage))
             {
-                using (BinaryWriter writer = new BinaryWriter(File.Create(path)))
+                try
                 {
-                    writer.Write(data.Length);
-                    foreach (byte[] block in data)
+                    Directory.CreateDirectory(Path.GetDirectoryName(path));
+                    using (BinaryWriter writer = new BinaryWriter(File.Create(path + ".tmp")))
                     {
-                        writer.Write(block.Length);
-                        writer.Write(block);
+                        writer.Write(data.Length);
+                        foreach (byte[] block in data)
+                        {
+                            writer.Write(block.Length);
+                            writer.Write(block);
+                        }
                     }
+                    File.Move(path + ".tmp", path, true);
                 }
+                catch (IOException) { }
+                catch (UnauthorizedAccessException) { }
             }
         }
 
