@@ -12,10 +12,6 @@ namespace Melradex.CarTrack
     {
         /// <summary>Beyond this distance from the camera a car is drawn with its low-poly meshes and without decals.</summary>
         internal const float LowPolyDistance = 5f;
-        /// <summary>Radius of the wheel mesh: the height of the wheels' centre and the travel of one radian of spin.</summary>
-        const float WheelRadius = 0.016f;
-        /// <summary>How far the front wheels turn at full steering.</summary>
-        static readonly float FrontWheelTurnMax = MathHelper.ToRadians(30);
 
         static Texture2D paletteTexture;
         /// <summary>The 16x16 colour cells that garniture, wheels and scenery take their colours from.</summary>
@@ -28,11 +24,6 @@ namespace Melradex.CarTrack
                 return paletteTexture;
             }
         }
-
-        // Written by the world step only: the wheels' turn about their axle, measured from the
-        // distance driven since the last step.
-        float wheelSpin;
-        Vector3 wheelSpinLastPosition;
 
         /// <summary>
         /// Called by the world step at the end of each step, once the buffer holds every car's
@@ -50,17 +41,16 @@ namespace Melradex.CarTrack
             buffer.Wheel.Worlds.Clear();
             buffer.WheelLowPoly.Worlds.Clear();
 
-            BoundingFrustum frustum = buffer.CamInfo == null ? null : buffer.CamInfo.Frustum;
-            Vector3 cameraPos = frustum == null ? Vector3.Zero : CameraPosition(frustum);
+            BoundingFrustum frustum = buffer.CamInfo.Frustum;
+            Vector3 cameraPos = CameraPosition(frustum);
 
             for (int i = 0; i < Items.Count; i++)
             {
                 Car car = Items[i];
                 Vector3 pos = buffer.Positions[i];
-                car.UpdateWheelSpin(pos, buffer.WorldNotSuspended[i].Forward);
 
-                bool visible = frustum == null || frustum.Intersects(new BoundingSphere(pos, car.Specs.BoundingSphereRadius));
-                bool lowPoly = frustum != null && Vector3.Distance(pos, cameraPos) > LowPolyDistance;
+                bool visible = frustum.Intersects(new BoundingSphere(pos, car.Specs.BoundingSphereRadius));
+                bool lowPoly = Vector3.Distance(pos, cameraPos) > LowPolyDistance;
                 buffer.IsVisible[i] = visible;
                 buffer.IsFarAwayLowPoly[i] = lowPoly;
                 if (!visible)
@@ -76,7 +66,7 @@ namespace Melradex.CarTrack
 
                 Matrix frame = ModelBase * buffer.WorldNotSuspended[i];
                 for (int w = 0; w < 4; w++)
-                    (lowPoly ? buffer.WheelLowPoly : buffer.Wheel).Worlds.Add(car.WheelTransform(w, car.wheelSpin, car.FrontWheelAngle) * frame);
+                    (lowPoly ? buffer.WheelLowPoly : buffer.Wheel).Worlds.Add(car.WheelTransform(w, buffer.WheelSpin[i], buffer.WheelSteer[i]) * frame);
             }
         }
 
@@ -89,57 +79,18 @@ namespace Melradex.CarTrack
 
         static void CreateMeshInstances(DisplayData.Buffer buffer)
         {
-            int models = allSpecs.Length;
-            buffer.GarnitureOfEveryModel = new MeshInstance[models];
-            buffer.GarnitureLowPolyOfEveryModel = new MeshInstance[models];
-            buffer.LightsRearOfEveryModel = new MeshInstance[models];
-            for (int m = 0; m < models; m++)
+            for (int m = 0; m < allSpecs.Length; m++)
             {
-                if (allSpecs[m] == null)
+                CarSpecifications specs = allSpecs[m];
+                if (specs == null)
                     continue;
-                ModelMesh garniture = FindMesh(allSpecs[m].meshMainBody, "GARNITURE");
-                buffer.GarnitureOfEveryModel[m] = MeshInstance.Of(garniture, effect);
-                buffer.GarnitureLowPolyOfEveryModel[m] = MeshInstance.Of(FindMesh(allSpecs[m].meshMainBody, "GARNITURE_LOWPOLY") ?? garniture, effect);
-                buffer.LightsRearOfEveryModel[m] = MeshInstance.Of(FindMesh(allSpecs[m].meshMainBody, "LIGHTS_REAR"), effect);
+                buffer.GarnitureOfEveryModel[m] = MeshInstance.Of(specs.meshGarniture, effect);
+                buffer.GarnitureLowPolyOfEveryModel[m] = MeshInstance.Of(specs.meshGarnitureLowPoly ?? specs.meshGarniture, effect);
+                buffer.LightsRearOfEveryModel[m] = MeshInstance.Of(specs.meshLightsRear, effect);
             }
             buffer.WheelLowPoly = new MeshInstance(wheelLowPolyMesh, effect);
             // Set last: a buffer with a Wheel has all its instances.
             buffer.Wheel = new MeshInstance(wheelMesh, effect);
-        }
-
-        /// <summary>The mesh called name in the model that holds mesh, or null.</summary>
-        static ModelMesh FindMesh(ModelMesh mesh, string name)
-        {
-            ModelBone root = mesh.ParentBone;
-            while (root.Parent != null)
-                root = root.Parent;
-            Stack<ModelBone> bones = new Stack<ModelBone>();
-            bones.Push(root);
-            while (bones.Count > 0)
-            {
-                ModelBone bone = bones.Pop();
-                foreach (ModelMesh m in bone.Meshes)
-                    if (m.Name == name)
-                        return m;
-                foreach (ModelBone child in bone.Children)
-                    bones.Push(child);
-            }
-            return null;
-        }
-
-        void UpdateWheelSpin(Vector3 position, Vector3 forward)
-        {
-            float travel = Vector3.Dot(position - this.wheelSpinLastPosition, forward);
-            this.wheelSpinLastPosition = position;
-            // A jump (back to the grid) does not turn the wheels.
-            if (Math.Abs(travel) < 1f)
-                this.wheelSpin = (this.wheelSpin + travel / WheelRadius) % MathHelper.TwoPi;
-        }
-
-        /// <summary>The front wheels' angle about the car's up axis, from the driver's steering (positive turns left).</summary>
-        float FrontWheelAngle
-        {
-            get { return this.WantedInput == null ? 0 : -MathHelper.Clamp(this.WantedInput.Steer + this.WantedInput.SteerDigital, -1, 1) * FrontWheelTurnMax; }
         }
 
         /// <summary>
@@ -150,7 +101,7 @@ namespace Melradex.CarTrack
         {
             bool front = w < 2;
             float lateral = (w % 2 == 0 ? 1 : -1) * (front ? this.Specs.Offset_Lateral_Wheel.X : this.Specs.Offset_Lateral_Wheel.Y);
-            Vector3 offset = new Vector3((front ? 1 : -1) * this.Specs.Offset_CenterModel_to_FrontAxisPivot, lateral, WheelRadius);
+            Vector3 offset = new Vector3(front ? this.Specs.Offset_CenterModel_to_FrontAxisPivot : this.Specs.Offset_CenterModel_to_RearAxisPivot, lateral, WheelRadius);
             return Matrix.CreateRotationY(spin) * Matrix.CreateRotationZ(front ? steer : 0) * Matrix.CreateTranslation(offset);
         }
 
@@ -201,12 +152,9 @@ namespace Melradex.CarTrack
             effect.Parameters["Texture"].SetValue(this.BodyColor);
             MeshInstance.DrawMesh(body, effect, technique, world, view, proj);
             effect.Parameters["Texture"].SetValue(PaletteTexture);
-            foreach (string name in new string[] { "GARNITURE", "LIGHTS_REAR" })
-            {
-                ModelMesh mesh = FindMesh(body, name);
+            foreach (ModelMesh mesh in new ModelMesh[] { this.Specs.meshGarniture, this.Specs.meshLightsRear })
                 if (mesh != null)
                     MeshInstance.DrawMesh(mesh, effect, technique, world, view, proj);
-            }
             for (int w = 0; w < 4; w++)
                 MeshInstance.DrawMesh(wheelMesh, effect, technique, this.WheelTransform(w, 0, 0) * world, view, proj);
             this.DrawDecals(world, view, proj, technique);

@@ -43,7 +43,7 @@ namespace Melradex.CarTrack
             this.SortedIndexes = new int[Car.Items.Count];
 
             this.fronts = new VertexPositionNormalTexture[Panels * 6];
-            this.sides = new VertexPositionNormalTexture[Panels * 24];
+            this.sides = new VertexPositionNormalTexture[Panels * 30];
             Vector2 sideUV = new Vector2(0.5f, 1 - 0.5f * (Size.Y - Panels * LabelHeight) / Size.Y);
             for (int p = 0; p < Panels; p++)
             {
@@ -78,7 +78,7 @@ namespace Melradex.CarTrack
                     if (f == 0)
                         this.fronts[p * 6 + k] = vertex;
                     else
-                        this.sides[p * 24 + (f - 1) * 6 + k] = vertex;
+                        this.sides[p * 30 + (f - 1) * 6 + k] = vertex;
                 }
             }
         }

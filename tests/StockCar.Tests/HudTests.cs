@@ -34,11 +34,7 @@ namespace StockCar.Tests
             {
                 while (UpdateThread.UpdateWorldWorking) { }
                 int n = Car.Items.Count;
-                Car.DisplayData.Buffer buffer = new Car.DisplayData.Buffer
-                {
-                    Positions = new Vector3[n], WorldSuspended = new Matrix[n], WorldNotSuspended = new Matrix[n],
-                    IsVisible = new bool[n], IsFarAwayLowPoly = new bool[n], CamInfo = new Car.DisplayData.CameraInfo(),
-                };
+                Car.DisplayData.Buffer buffer = new Car.DisplayData.Buffer(n, Car.NumberOfDifferentCarModels);
                 // The camera at the origin looks down -Z: car 1 far ahead, car 2 behind, the others just ahead.
                 buffer.CamInfo.Frustum = new BoundingFrustum(Matrix.CreateLookAt(Vector3.Zero, Vector3.Forward, Vector3.Up)
                     * Matrix.CreatePerspectiveFieldOfView(1.2f, 16f / 9f, 0.01f, 600f));
