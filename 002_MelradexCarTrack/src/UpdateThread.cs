@@ -32,7 +32,9 @@ namespace Melradex.CarTrack
                     failure = null;
                     throw new InvalidOperationException("The world step failed", e);
                 }
-                return working || start.WaitOne(0);
+                // The handle first: the step sets working before it resets the handle, so read in
+                // this order a step that has just begun is never missed.
+                return start.WaitOne(0) || working;
             }
         }
 
