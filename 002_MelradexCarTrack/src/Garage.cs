@@ -10,17 +10,27 @@ namespace Melradex.CarTrack
     public static class Garage
     {
         /// <summary>
-        /// Puts the player's validated model back on the player's car once the garage is left
-        /// without validating (back to the menus, or the challenge race starting).
+        /// Gives the player's car its model each frame: the selected one while the garage shows,
+        /// else the validated one (so leaving without validating, to the menus or to the challenge
+        /// race, puts it back), and has the player's icon redrawn when the validated one changes.
+        /// It runs in the game's update while the world step waits, the one time the cars'
+        /// specifications can change under neither the step nor drawing.
         /// </summary>
         class StandWatcher : ObjDrawUpdate
         {
+            int iconChoice;
+
             public override void Update(GameTime gameTime)
             {
                 // RaceLogic is made after the cars, so the player's car exists once it does.
-                if (RaceLogic.Instance != null && RaceLogic.Instance.GarageOrPaintShop != RaceLogic.GaragePaintShop.Garage
-                    && Car.PlayerCar0.Specs != Car.allSpecs[Choice])
-                    Car.PlayerCar0.Specs = Car.allSpecs[Choice];
+                if (RaceLogic.Instance == null)
+                    return;
+                Car.PlayerCar0.Specs = Car.allSpecs[RaceLogic.Instance.GarageOrPaintShop == RaceLogic.GaragePaintShop.Garage ? Selection : Choice];
+                if (this.iconChoice != Choice)
+                {
+                    this.iconChoice = Choice;
+                    CarIcons.PlayerIconMustBeRedrawn = true;
+                }
             }
 
             public override void Draw(GameTime gameTime) { }
@@ -43,21 +53,17 @@ namespace Melradex.CarTrack
 
         public static void ValidatedChoice() { ValidatedChoice(Selection); }
 
-        /// <summary>Makes the given model the player's car (its icon is redrawn when it changes).</summary>
+        /// <summary>Makes the given model the player's car, from the next update on.</summary>
         public static void ValidatedChoice(int choice)
         {
-            if (choice != Choice)
-                CarIcons.PlayerIconMustBeRedrawn = true;
             Choice = choice;
             Selection = choice;
-            Car.PlayerCar0.Specs = Car.allSpecs[choice];
         }
 
         /// <summary>Shows the next (or previous) model on the stand, cycling through every model.</summary>
         public static void ChangeSens(bool next)
         {
             Selection = (Selection + (next ? 1 : Car.NumberOfDifferentCarModels - 1)) % Car.NumberOfDifferentCarModels;
-            Car.PlayerCar0.Specs = Car.allSpecs[Selection];
         }
 
         /// <summary>The garage opens on the player's own model.</summary>

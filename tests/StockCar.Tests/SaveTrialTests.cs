@@ -5,7 +5,10 @@ using System.Threading;
 using Melradex;
 using Melradex.CarTrack;
 using Melradex.Menus3D;
+using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
+using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Input;
 using Xunit;
 using ItemID = StockCar.UI.Menus.ItemID;
 
@@ -66,6 +69,15 @@ namespace StockCar.Tests
             typeof(UI.Menus).GetMethod("CallGarage", Private).Invoke(null, null);
         }
 
+        /// <summary>The "MY CAR" icon's pixels.</summary>
+        static Color[] PlayerIcon()
+        {
+            RenderTarget2D target = CarIcons.Instance.Texture(Car.PlayerCarIDs.X);
+            Color[] pixels = new Color[target.Width * target.Height];
+            target.GetData(pixels);
+            return pixels;
+        }
+
         static int MenuID(string name)
         {
             return (int)typeof(UI.Menus).GetField(name, Private).GetValue(null);
@@ -113,7 +125,6 @@ namespace StockCar.Tests
                     Assert.False(Progression.Instance.IsLocked(3));
                     Assert.True(Progression.Instance.IsLocked(2));
                     Assert.Equal(3, Garage.Choice);
-                    Assert.Equal(3, Car.PlayerCar0.Specs.ID);
                     Assert.Equal(new[] { 3, 1, 2, 4 }, new[] { race.SettingGridPos.Value, race.SettingCautionFlags.Value, race.SettingDifficulty.Value, race.SettingLapCount.Value });
                     Assert.Equal(42, race.SettingPlayerNumber().Value);
                     Assert.Equal(5, race.SettingDecalRoof().Value);
@@ -163,11 +174,11 @@ namespace StockCar.Tests
                 {
                     RaceLogic.Instance.JustUnlockedCar = 1;
                     UI.Menus.CallMainMenuAfterTransition();
-                    Assert.Equal(1, Garage.Choice);
-                    Assert.Equal(1, Car.PlayerCar0.Specs.ID);
                     Assert.Equal(MenuID("IDPaintShop"), Menu3DManager.Instance.FocusID);
                     Assert.Null(RaceLogic.Instance.JustUnlockedCar);
                 });
+                this.fixture.Frames(1);
+                Assert.Equal(1, this.fixture.Run(() => Car.PlayerCar0.Specs.ID));
             }
             finally
             {
@@ -220,25 +231,25 @@ namespace StockCar.Tests
                     Progression.Instance.ResetWithLoadData(new byte[] { 1, 0, 0, 1, 0, 0, 0, 0 });
                     CallGarage();
                     Activate((int)ItemID.GaragePrevious);
-                    Assert.Equal(7, Car.PlayerCar0.Specs.ID);
-                    Assert.Equal(0, Garage.Choice);
                 });
+                this.fixture.Frames(1);
+                Assert.Equal(7, this.fixture.Run(() => Car.PlayerCar0.Specs.ID));
+
                 // Leaving without taking it puts the player's car back.
-                this.fixture.Run(() => Menu3DManager.Instance.HandleInput(Microsoft.Xna.Framework.Input.Buttons.B, Utils.Input.PressOrRelease.Press));
+                this.fixture.Run(() => Menu3DManager.Instance.HandleInput(Buttons.B, Utils.Input.PressOrRelease.Press));
                 Assert.True(this.fixture.FramesUntil(() => !RaceLogic.Instance.ShowingGarageOrPaintShop && Car.PlayerCar0.Specs.ID == 0, 300));
+                Color[] icon = this.fixture.Run(() => PlayerIcon());
 
                 this.fixture.Run(() =>
                 {
                     CallGarage();
                     for (int i = 0; i < 3; i++)
                         Activate((int)ItemID.GarageNext);
-                    CarIcons.PlayerIconMustBeRedrawn = false;
                     Activate((int)ItemID.GarageUseThisCar);
-                    Assert.Equal(3, Garage.Choice);
-                    Assert.True(CarIcons.PlayerIconMustBeRedrawn);
                 });
                 Assert.True(this.fixture.FramesUntil(() => !RaceLogic.Instance.ShowingGarageOrPaintShop && Menu3DManager.Instance.FocusID == MenuID("IDMain"), 300));
                 Assert.Equal(3, this.fixture.Run(() => Car.PlayerCar0.Specs.ID));
+                Assert.NotEqual(icon, this.fixture.Run(() => PlayerIcon()));
             }
             finally
             {
