@@ -7,16 +7,16 @@ using Microsoft.Xna.Framework.GamerServices;
 namespace Melradex.CarTrack
 {
     /// <summary>
-    /// The crowd in the stands: a texture of avatars rendered once (rows of avatar cells, in groups
-    /// that the stands' quads are cut along), put on quads in every stand; and the avatars of the
-    /// results screen.
+    /// The crowd in the stands: a texture of one row of avatars rendered once (its bottom band, in
+    /// groups that the stands' quads are cut along, transparent above), put on the quads of each
+    /// step of every stand; and the avatars of the results screen.
     /// </summary>
     public static class AvatarCrowd
     {
         const int RendererCount = 20;
 
         static RenderTarget2D texture;
-        static int avatarSize, rowsRendered;
+        static int avatarSize, groupsRendered;
         static VertexPositionNormalTexture[] vertices;
         static VertexPositionNormalTexture[] verticesInBuffer;
         static VertexBuffer vertexBuffer;
@@ -50,12 +50,12 @@ namespace Melradex.CarTrack
         public static AvatarAnimation aAnim { get; private set; }
         /// <summary>The crowd's animation.</summary>
         public static AvatarAnimation AnimClap { get; private set; }
-        /// <summary>Width over height of the crowd texture, and of a stand row's quad.</summary>
+        /// <summary>Width over height of the crowd texture, and of a stand step's quad.</summary>
         public static float RowRatio { get { return 4f; } }
-        /// <summary>The crowd texture's columns are in this many groups; stand rows are cut between groups.</summary>
+        /// <summary>The crowd texture's avatars are in this many groups; a stand step's quad is cut between two groups.</summary>
         public static int AvatarGroupsPerRowCount { get { return 8; } }
 
-        /// <summary>Makes the crowd texture (textureWidth wide, avatar cells of avatarCellSize pixels) and the avatars; Initialize renders it.</summary>
+        /// <summary>Makes the crowd texture (textureWidth wide, avatars avatarCellSize pixels wide) and the avatars; Initialize renders it.</summary>
         public static void LoadContent(int textureWidth, int avatarCellSize)
         {
             texture = new RenderTarget2D(MelradexGame.Draw2D.Device, textureWidth, (int)(textureWidth / RowRatio), false,
@@ -66,52 +66,51 @@ namespace Melradex.CarTrack
                 aRenders[i] = new AvatarRenderer(AvatarDescription.CreateRandom());
             aAnim = new AvatarAnimation(AvatarAnimationPreset.Celebrate);
             AnimClap = new AvatarAnimation(AvatarAnimationPreset.Clap);
-            rowsRendered = 0;
+            groupsRendered = 0;
             ReadyRatio = 0;
             Ready = false;
             DeferredRender = true;
         }
 
         /// <summary>
-        /// Renders one row of avatar cells into the crowd texture (called each frame while
-        /// DeferredRender): a figure in each cell under the avatar drawn there.
+        /// Renders one group of avatars into the crowd texture (called each frame while
+        /// DeferredRender): a figure in each avatar's cell under the avatar drawn there.
         /// </summary>
         public static void Initialize()
         {
             GraphicsDevice device = MelradexGame.Draw2D.Device;
             SpriteBatch batch = MelradexGame.Draw2D.SpriteBatch;
-            int rows = texture.Height / avatarSize, columns = texture.Width / avatarSize;
-            Random random = new Random(rowsRendered);
+            int perGroup = texture.Width / avatarSize / AvatarGroupsPerRowCount;
+            Random random = new Random(groupsRendered);
             device.SetRenderTarget(texture);
-            if (rowsRendered == 0)
+            if (groupsRendered == 0)
                 device.Clear(Color.Transparent);
 
+            int first = groupsRendered * perGroup, bandTop = texture.Height - 2 * avatarSize, u = avatarSize / 16;
             batch.Begin();
-            for (int c = 0; c < columns; c++)
+            for (int a = first; a < first + perGroup; a++)
             {
-                Rectangle cell = new Rectangle(c * avatarSize, rowsRendered * avatarSize, avatarSize, avatarSize);
-                Color shirt = new Color(random.Next(40, 256), random.Next(40, 256), random.Next(40, 256));
-                Color skin = Color.Lerp(new Color(255, 220, 180), new Color(110, 70, 40), (float)random.NextDouble());
-                int s = avatarSize / 16;
-                batch.Draw(MelradexGame.Draw2D.BlankTex, new Rectangle(cell.X + 3 * s, cell.Y + 9 * s, 10 * s, 7 * s), shirt);
-                batch.Draw(MelradexGame.Draw2D.BlankTex, new Rectangle(cell.X + 5 * s, cell.Y + 3 * s, 6 * s, 6 * s), skin);
+                // Head and shoulders in the bottom band, a little higher or lower.
+                int x = a * avatarSize, y = bandTop + random.Next(avatarSize / 4);
+                batch.Draw(MelradexGame.Draw2D.BlankTex, new Rectangle(x + 2 * u, y + 9 * u, 12 * u, texture.Height - y), new Color(random.Next(40, 256), random.Next(40, 256), random.Next(40, 256)));
+                batch.Draw(MelradexGame.Draw2D.BlankTex, new Rectangle(x + 5 * u, y + 2 * u, 6 * u, 7 * u), Color.Lerp(new Color(255, 220, 180), new Color(110, 70, 40), (float)random.NextDouble()));
             }
             batch.End();
 
-            for (int c = 0; c < columns; c++)
+            for (int a = first; a < first + perGroup; a++)
             {
-                device.Viewport = new Viewport(c * avatarSize, rowsRendered * avatarSize, avatarSize, avatarSize);
-                AvatarRenderer renderer = aRenders[(rowsRendered * columns + c) % RendererCount];
+                device.Viewport = new Viewport(a * avatarSize, bandTop, avatarSize, 2 * avatarSize);
+                AvatarRenderer renderer = aRenders[a % RendererCount];
                 renderer.World = Matrix.Identity;
-                renderer.View = Matrix.CreateLookAt(new Vector3(0, 1f, 2.5f), Vector3.UnitY, Vector3.Up);
-                renderer.Projection = Matrix.CreatePerspectiveFieldOfView(MathHelper.PiOver4, 1, 0.1f, 10f);
+                renderer.View = Matrix.CreateLookAt(new Vector3(0, 1.2f, 2f), new Vector3(0, 1.2f, 0), Vector3.Up);
+                renderer.Projection = Matrix.CreatePerspectiveFieldOfView(MathHelper.PiOver4, 0.5f, 0.1f, 10f);
                 renderer.Draw(AnimClap);
             }
             device.SetRenderTarget(null);
 
-            rowsRendered++;
-            ReadyRatio = (float)rowsRendered / rows;
-            if (rowsRendered == rows)
+            groupsRendered++;
+            ReadyRatio = (float)groupsRendered / AvatarGroupsPerRowCount;
+            if (groupsRendered == AvatarGroupsPerRowCount)
             {
                 DeferredRender = false;
                 Ready = true;

@@ -145,10 +145,15 @@ namespace Melradex.CarTrack
             this.DrawDecals(this.BodyWorld(world), camera.View, camera.Proj, technique);
         }
 
-        /// <summary>The whole car, world applied directly to the model (for the icons).</summary>
+        /// <summary>
+        /// The whole car, world applied to the model (for the icons), the model a little smaller
+        /// and its box centred on the point that world shows in the middle of the icon.
+        /// </summary>
         public void DrawIcon(string technique, Matrix world, Matrix view, Matrix proj)
         {
             ModelMesh body = this.Specs.meshMainBody;
+            BoundingBox box = this.Specs.boundingBoxData.OriginalBox;
+            world = Matrix.CreateTranslation(-(box.Min + box.Max) / 2) * Matrix.CreateScale(0.8f) * Matrix.CreateTranslation(IconCenter) * world;
             effect.Parameters["Texture"].SetValue(this.BodyColor);
             MeshInstance.DrawMesh(body, effect, technique, world, view, proj);
             effect.Parameters["Texture"].SetValue(PaletteTexture);
@@ -159,6 +164,9 @@ namespace Melradex.CarTrack
                 MeshInstance.DrawMesh(wheelMesh, effect, technique, this.WheelTransform(w, 0, 0) * world, view, proj);
             this.DrawDecals(world, view, proj, technique);
         }
+
+        /// <summary>The point of the model that CarIcons' side view shows in the middle of an icon.</summary>
+        static readonly Vector3 IconCenter = new Vector3(0.05f, 0, 0.0275f);
 
         /// <summary>Textured quads just off the body's surfaces (model space through modelWorld), alpha blended.</summary>
         void DrawDecals(Matrix modelWorld, Matrix view, Matrix proj, string technique)
@@ -171,10 +179,9 @@ namespace Melradex.CarTrack
             BoundingBox box = this.Specs.boundingBoxData.OriginalBox;
             Vector3 size = box.Max - box.Min;
             const float lift = 0.0008f;
-            float roofX = MathHelper.Lerp(box.Min.X, box.Max.X, 0.42f);
+            float roofX = MathHelper.Lerp(box.Min.X, box.Max.X, 0.41f);
             float numberWidth = size.Y * 0.55f, numberHeight = numberWidth * CarNumber.Size.Y / CarNumber.Size.X;
-            float decal = size.Y * 0.3f;
-            Vector3 doorZ = Vector3.UnitZ * MathHelper.Lerp(box.Min.Z, box.Max.Z, 0.45f);
+            float decal = size.Y * 0.26f;
 
             GraphicsDevice device = effect.GraphicsDevice;
             BlendState blend = device.BlendState;
@@ -188,13 +195,13 @@ namespace Melradex.CarTrack
 
             // On the roof, read from behind: the number ahead, the decal on its background behind.
             Vector3 roofCenter = new Vector3(roofX, (box.Min.Y + box.Max.Y) / 2, box.Max.Z + lift);
-            DrawQuad(number, roofCenter + Vector3.UnitX * numberHeight, -Vector3.UnitY, Vector3.UnitX, numberWidth, numberHeight);
-            DrawQuad(Decals.Background, roofCenter - Vector3.UnitX * decal * 0.7f, -Vector3.UnitY, Vector3.UnitX, decal, decal);
-            DrawQuad(roof, roofCenter - Vector3.UnitX * decal * 0.7f + Vector3.UnitZ * lift, -Vector3.UnitY, Vector3.UnitX, decal, decal);
-            // On the doors, read from each side.
-            Vector3 door = new Vector3((box.Min.X + box.Max.X) / 2, 0, 0) + doorZ;
-            DrawQuad(number, door + Vector3.UnitY * (box.Max.Y + lift), -Vector3.UnitX, Vector3.UnitZ, numberWidth * 1.3f, numberHeight * 1.3f);
-            DrawQuad(number, door + Vector3.UnitY * (box.Min.Y - lift), Vector3.UnitX, Vector3.UnitZ, numberWidth * 1.3f, numberHeight * 1.3f);
+            DrawQuad(number, roofCenter + Vector3.UnitX * decal / 2, -Vector3.UnitY, Vector3.UnitX, numberWidth * 1.15f, numberHeight * 1.15f);
+            DrawQuad(Decals.Background, roofCenter - Vector3.UnitX * numberHeight * 1.15f / 2, -Vector3.UnitY, Vector3.UnitX, decal, decal);
+            DrawQuad(roof, roofCenter - Vector3.UnitX * numberHeight * 1.15f / 2 + Vector3.UnitZ * lift, -Vector3.UnitY, Vector3.UnitX, decal, decal);
+            // On the doors, low on the sides, read from each side.
+            Vector3 door = new Vector3((box.Min.X + box.Max.X) / 2, 0, MathHelper.Lerp(box.Min.Z, box.Max.Z, 0.27f));
+            DrawQuad(number, door + Vector3.UnitY * (box.Max.Y + lift), -Vector3.UnitX, Vector3.UnitZ, numberWidth, numberHeight);
+            DrawQuad(number, door + Vector3.UnitY * (box.Min.Y - lift), Vector3.UnitX, Vector3.UnitZ, numberWidth, numberHeight);
 
             device.BlendState = blend;
             device.RasterizerState = rasterizer;
