@@ -1,10 +1,6 @@
-using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-
-[assembly: InternalsVisibleTo("StockCar.Tests")]
 
 namespace Melradex.CarTrack
 {
