@@ -57,7 +57,7 @@ namespace Melradex.CarTrack
         const float DriftMinSlide = 0.2f;
         const float DraftAccel = 0.35f, DraftMaxSpeedRatio = 1.06f;
         /// <summary>The rolling start's pace, as a part of MaxSpeed, and the gear it is driven in.</summary>
-        const float RollingSpeedRatio = 0.5f;
+        const float RollingSpeedRatio = 0.75f;
         const int RollingGear = 3;
 
         public Car(CarSpecifications specs, string texturePath, SolidTexture bodySolidColor, int id)
@@ -459,7 +459,7 @@ namespace Melradex.CarTrack
             b.WheelSteer[this.ID] = -this.wheelAngle;
         }
 
-        void UpdateDriving(float dt, bool rolling)
+        internal void UpdateDriving(float dt, bool rolling)
         {
             CarSpecifications s = this.Specs;
             int lastGear = s.GearRatios.Length - 1;

@@ -44,7 +44,6 @@ namespace Melradex.CarTrack
             BoundingBoxes tag = this.meshMainBody.Tag as BoundingBoxes;
             BoundingBox box = tag != null ? tag.BBoxTransformed : BoundingBox.CreateFromSphere(this.meshMainBody.BoundingSphere);
             this.boundingBoxData = new BoundingBoxData() { OriginalBox = box };
-            this.modelBox = box;
 
             float scale = translationAdjust.Up.Length();
             Vector3 size = (box.Max - box.Min) * scale;
@@ -78,8 +77,6 @@ namespace Melradex.CarTrack
                     return m;
             return null;
         }
-
-        readonly BoundingBox modelBox;
 
         public int ID { get; private set; }
         public Model Model { get; private set; }
@@ -116,18 +113,6 @@ namespace Melradex.CarTrack
         public float GearTopSpeed(int gear)
         {
             return this.MaxSpeed * this.GearRatios[gear] / this.GearRatios[this.GearRatios.Length - 1] / 0.95f;
-        }
-
-        /// <summary>
-        /// Where a wheel's centre is in model axes (before Car.ModelBase and TranslationAdjust):
-        /// 0 front left, 1 front right, 2 rear left, 3 rear right.
-        /// </summary>
-        public Vector3 WheelPosition(int wheel)
-        {
-            float length = this.modelBox.Max.X - this.modelBox.Min.X;
-            float centre = (this.modelBox.Max.X + this.modelBox.Min.X) / 2f;
-            float lateral = (this.modelBox.Max.Y - this.modelBox.Min.Y) / 2f - Car.DisplayData.WheelWidth / 2f;
-            return new Vector3(centre + (wheel < 2 ? 1 : -1) * length * AxleRatio, wheel % 2 == 0 ? lateral : -lateral, Car.WheelRadius);
         }
     }
 }

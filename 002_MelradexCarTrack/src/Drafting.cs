@@ -56,18 +56,20 @@ namespace Melradex.CarTrack
                 return;
             Car car = Car.PlayerCar0;
             Matrix w = b.WorldNotSuspended[car.ID];
-            float length = car.Specs.Length, halfWidth = car.Specs.Width / 2f;
+            float length = car.Specs.Length, halfWidth = car.Specs.Width / 2f, height = car.Specs.boundingBoxData.OriginalBox.Max.Z;
             float time = (float)MelradexGame.gameTime.TotalGameTime.TotalSeconds;
-            Vector3 across = w.Right * 0.0025f;
+            Vector3 across = w.Right * 0.006f;
             int n = 0;
             for (int i = 0; i < Streaks; i++)
             {
                 // Streaks flow from the nose to well behind the car, beside it and over its roof.
                 float phase = (time * 2.5f + i * 0.37f) % 1f;
                 float head = MathHelper.Lerp(0.7f, -2.2f, phase) * length;
-                Vector3 start = w.Translation + w.Right * ((i % 4 - 1.5f) / 1.5f * halfWidth * 1.3f) + w.Up * (0.02f + 0.025f * (i / 4));
+                bool side = i % 2 == 0;
+                Vector3 start = w.Translation + w.Right * ((i % 4 < 2 ? -1f : 1f) * (side ? halfWidth + 0.012f : halfWidth * 0.4f))
+                    + w.Up * (side ? height * 0.5f : height + 0.012f);
                 Vector3 p0 = start + w.Forward * head, p1 = start + w.Forward * (head - 0.6f * length);
-                Color c0 = Color.White * (0.6f * b.PlayerDraft * (1f - phase)), c1 = Color.Transparent;
+                Color c0 = Color.White * (0.9f * b.PlayerDraft * (1f - phase)), c1 = Color.Transparent;
                 vertices[n++] = new VertexPositionColor(p0 - across, c0);
                 vertices[n++] = new VertexPositionColor(p0 + across, c0);
                 vertices[n++] = new VertexPositionColor(p1 - across, c1);

@@ -32,7 +32,9 @@ namespace Melradex.CarTrack
                     failure = null;
                     throw new InvalidOperationException("The world step failed", e);
                 }
-                return working || start.WaitOne(0);
+                // The handle first: the worker sets working before it resets the handle, so a
+                // step that has just been taken up is seen through one or the other.
+                return start.WaitOne(0) || working;
             }
         }
 
