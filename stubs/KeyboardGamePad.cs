@@ -2,6 +2,7 @@
 // on pad one, the game reads this pad built from the keyboard instead. Real pads keep working.
 // Keys: arrows = left stick and D-pad, Enter = A, Escape = B, X = X, Y = Y, Space = Start,
 // Backspace = Back, Q / E = left / right shoulder, Z / C = left / right trigger, I/J/K/L = right stick.
+// A key pressed and let go between two reads (a tap while a frame draws slowly) counts as held for one read.
 using System.Collections.Generic;
 
 namespace Microsoft.Xna.Framework.Input
@@ -13,10 +14,31 @@ namespace Microsoft.Xna.Framework.Input
         static readonly Buttons[] buttons = { Buttons.A, Buttons.B, Buttons.X, Buttons.Y, Buttons.Start, Buttons.Back,
             Buttons.LeftShoulder, Buttons.RightShoulder, Buttons.DPadUp, Buttons.DPadDown, Buttons.DPadLeft, Buttons.DPadRight };
 
+        static readonly List<Keys> tapped = new List<Keys>();
+
+        /// <summary>Listens to the window's key presses, so that a tap shorter than a frame is not lost.</summary>
+        public static void Watch(GameWindow window)
+        {
+            window.KeyDown += delegate(object sender, InputKeyEventArgs e)
+            {
+                lock (tapped)
+                {
+                    if (tapped.Count < 16)
+                        tapped.Add(e.Key);
+                }
+            };
+        }
+
         /// <summary>The state of a connected pad whose buttons, sticks and triggers are keys held now.</summary>
         public static GamePadState GetState()
         {
-            KeyboardState k = Keyboard.GetState();
+            KeyboardState k;
+            lock (tapped)
+            {
+                tapped.AddRange(Keyboard.GetState().GetPressedKeys());
+                k = new KeyboardState(tapped.ToArray());
+                tapped.Clear();
+            }
             List<Buttons> down = new List<Buttons>();
             for (int i = 0; i < keys.Length; i++)
             {

@@ -32,7 +32,7 @@ namespace Melradex.CarTrack
                     failure = null;
                     throw new InvalidOperationException("The world step failed", e);
                 }
-                return working || start.WaitOne(0);
+                return start.WaitOne(0) || working;
             }
         }
 

@@ -26,6 +26,7 @@ namespace Melradex
         {
             this.endFindPadCallback = endFindPadCallback;
             this.buttonActionCallback = buttonActionCallback;
+            KeyboardGamePad.Watch(MelradexGame.Instance.Window);
         }
 
         /// <summary>

@@ -79,7 +79,7 @@ namespace Melradex.Menus3D
         static readonly Vector3 SelectedColor = new Vector3(1f, 0.8f, 0.3f);
         static readonly Vector3 NormalColor = new Vector3(0.85f);
         const float MenuTransitionSeconds = 0.35f;
-        const double RepeatDelay = 0.4, RepeatInterval = 0.12;
+        const double RepeatDelay = 0.5, RepeatInterval = 0.12;
 
         public static Menu3DManager Instance { get; private set; }
         /// <summary>Set when the items are made: the next Draw calls PreRender.</summary>
@@ -348,7 +348,7 @@ namespace Melradex.Menus3D
             {
                 if (menu.Transition > 0 && menu.AdditionalBackground > 0)
                 {
-                    Point size = new Point((int)(menu.AdditionalBackground * SlotHeight * 1.3f), (int)(menu.AdditionalBackground * SlotHeight));
+                    Point size = new Point((int)(menu.AdditionalBackground * SlotHeight * 1.5f), (int)(menu.AdditionalBackground * SlotHeight * 1.25f));
                     Rectangle r = new Rectangle(ScreenSize.X * 79 / 100 - size.X / 2, (ScreenSize.Y - size.Y) / 2, size.X, size.Y);
                     r.X += (int)((1 - Utils.SmoothStep(menu.Transition)) * (ScreenSize.X - r.X));
                     sb.Draw(MelradexGame.Draw2D.BlankTex, r, Color.Black * 0.5f);
