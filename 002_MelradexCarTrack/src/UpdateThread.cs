@@ -32,6 +32,8 @@ namespace Melradex.CarTrack
                     failure = null;
                     throw new InvalidOperationException("The world step failed", e);
                 }
+                // The handle first: the worker sets working before it resets the handle, so a
+                // step that has just been taken up is seen through one or the other.
                 return start.WaitOne(0) || working;
             }
         }
