@@ -133,7 +133,7 @@ namespace Melradex.CarTrack
         /// above it (and no longer counting) once finished.
         /// </summary>
         public int Lap { get; protected set; }
-        public bool IsPlayer { get { return this.ID == PlayerCarIDs.X || this.ID == PlayerCarIDs.Y; } }
+        internal bool IsPlayer { get { return this.ID == PlayerCarIDs.X || this.ID == PlayerCarIDs.Y; } }
         /// <summary>Driven by CarBot: every car but the player's, and the player's in demo mode or once finished.</summary>
         public bool IsBot { get { return !this.IsPlayer || this.finished || Menu3DManager.Instance.ModeDemo; } }
         public bool FinishedRacingLaps { get { return this.finished; } }
