@@ -33,7 +33,6 @@ namespace Melradex.CarTrack
             Melradex.CurveRelationship torqueCurve, float maxSpeed)
         {
             this.ID = id;
-            this.Model = model;
             this.TranslationAdjust = translationAdjust;
             this.meshMainBody = FindMesh(model, "BODY") ?? model.Meshes[0];
             this.meshMainLowPoly = FindMesh(model, "BODY_LOWPOLY") ?? this.meshMainBody;
@@ -79,7 +78,6 @@ namespace Melradex.CarTrack
         }
 
         public int ID { get; private set; }
-        public Model Model { get; private set; }
         /// <summary>Applied after Car.ModelBase, in the car's frame axes (lift and scale of this model).</summary>
         public Matrix TranslationAdjust { get; private set; }
         public ModelMesh meshMainBody { get; private set; }
