@@ -57,7 +57,7 @@ namespace Melradex.CarTrack
         const float DriftMinSlide = 0.2f;
         const float DraftAccel = 0.35f, DraftMaxSpeedRatio = 1.06f;
         /// <summary>The rolling start's pace, as a part of MaxSpeed, and the gear it is driven in.</summary>
-        const float RollingSpeedRatio = 0.5f;
+        const float RollingSpeedRatio = 0.75f;
         const int RollingGear = 3;
 
         public Car(CarSpecifications specs, string texturePath, SolidTexture bodySolidColor, int id)
@@ -133,7 +133,7 @@ namespace Melradex.CarTrack
         /// above it (and no longer counting) once finished.
         /// </summary>
         public int Lap { get; protected set; }
-        public bool IsPlayer { get { return this.ID == PlayerCarIDs.X || this.ID == PlayerCarIDs.Y; } }
+        internal bool IsPlayer { get { return this.ID == PlayerCarIDs.X || this.ID == PlayerCarIDs.Y; } }
         /// <summary>Driven by CarBot: every car but the player's, and the player's in demo mode or once finished.</summary>
         public bool IsBot { get { return !this.IsPlayer || this.finished || Menu3DManager.Instance.ModeDemo; } }
         public bool FinishedRacingLaps { get { return this.finished; } }
@@ -459,7 +459,7 @@ namespace Melradex.CarTrack
             b.WheelSteer[this.ID] = -this.wheelAngle;
         }
 
-        void UpdateDriving(float dt, bool rolling)
+        internal void UpdateDriving(float dt, bool rolling)
         {
             CarSpecifications s = this.Specs;
             int lastGear = s.GearRatios.Length - 1;

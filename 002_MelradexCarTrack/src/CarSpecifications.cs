@@ -33,7 +33,6 @@ namespace Melradex.CarTrack
             Melradex.CurveRelationship torqueCurve, float maxSpeed)
         {
             this.ID = id;
-            this.Model = model;
             this.TranslationAdjust = translationAdjust;
             this.meshMainBody = FindMesh(model, "BODY") ?? model.Meshes[0];
             this.meshMainLowPoly = FindMesh(model, "BODY_LOWPOLY") ?? this.meshMainBody;
@@ -44,7 +43,6 @@ namespace Melradex.CarTrack
             BoundingBoxes tag = this.meshMainBody.Tag as BoundingBoxes;
             BoundingBox box = tag != null ? tag.BBoxTransformed : BoundingBox.CreateFromSphere(this.meshMainBody.BoundingSphere);
             this.boundingBoxData = new BoundingBoxData() { OriginalBox = box };
-            this.modelBox = box;
 
             float scale = translationAdjust.Up.Length();
             Vector3 size = (box.Max - box.Min) * scale;
@@ -79,10 +77,7 @@ namespace Melradex.CarTrack
             return null;
         }
 
-        readonly BoundingBox modelBox;
-
         public int ID { get; private set; }
-        public Model Model { get; private set; }
         /// <summary>Applied after Car.ModelBase, in the car's frame axes (lift and scale of this model).</summary>
         public Matrix TranslationAdjust { get; private set; }
         public ModelMesh meshMainBody { get; private set; }
@@ -116,18 +111,6 @@ namespace Melradex.CarTrack
         public float GearTopSpeed(int gear)
         {
             return this.MaxSpeed * this.GearRatios[gear] / this.GearRatios[this.GearRatios.Length - 1] / 0.95f;
-        }
-
-        /// <summary>
-        /// Where a wheel's centre is in model axes (before Car.ModelBase and TranslationAdjust):
-        /// 0 front left, 1 front right, 2 rear left, 3 rear right.
-        /// </summary>
-        public Vector3 WheelPosition(int wheel)
-        {
-            float length = this.modelBox.Max.X - this.modelBox.Min.X;
-            float centre = (this.modelBox.Max.X + this.modelBox.Min.X) / 2f;
-            float lateral = (this.modelBox.Max.Y - this.modelBox.Min.Y) / 2f - Car.DisplayData.WheelWidth / 2f;
-            return new Vector3(centre + (wheel < 2 ? 1 : -1) * length * AxleRatio, wheel % 2 == 0 ? lateral : -lateral, Car.WheelRadius);
         }
     }
 }
