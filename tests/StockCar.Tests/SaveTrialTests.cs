@@ -16,8 +16,9 @@ namespace StockCar.Tests
 {
     /// <summary>
     /// Saving and loading, unlocking cars, the garage and the trial rules, through the game's own
-    /// code. The save file goes to a temporary folder (XDG_CONFIG_HOME), and the trial stand-in is
-    /// put back to trial after each test.
+    /// code. Each test starts as a new player (only the first car, unlocked and taken) with the
+    /// save file in a temporary folder (XDG_CONFIG_HOME); afterwards the unlocked cars, the trial
+    /// stand-in and the title screen are put back.
     /// </summary>
     [Collection("Game")]
     public class SaveTrialTests : IDisposable
@@ -28,6 +29,7 @@ namespace StockCar.Tests
         readonly string folder = Path.Combine(Path.GetTempPath(), "stockcar-save-" + Guid.NewGuid().ToString("N"));
         readonly string configHome = System.Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
         readonly int titleFocus;
+        readonly byte[] progression;
 
         public SaveTrialTests(GameFixture fixture)
         {
@@ -35,10 +37,25 @@ namespace StockCar.Tests
             System.Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", this.folder);
             Storage.Initialize("save-data");
             this.titleFocus = fixture.Run(() => Menu3DManager.Instance.FocusID);
+            this.progression = fixture.Run(() => Progression.Instance.SaveData);
+            fixture.Run(() =>
+            {
+                Progression.Instance.ResetWithLoadData(new byte[] { 1, 0, 0, 0, 0, 0, 0, 0 });
+                Garage.ValidatedChoice(0);
+            });
         }
 
         public void Dispose()
         {
+            this.fixture.Run(() =>
+            {
+                Progression.Instance.ResetWithLoadData(this.progression);
+                RaceLogic.Instance.JustUnlockedCar = null;
+                UI.Menus.CallMainMenuAfterTransition();
+                Garage.ValidatedChoice(0);
+                Menu3DManager.Instance.ChangeFocus(this.titleFocus);
+            });
+            this.fixture.Frames(2);
             Guide.SimulateTrialMode = true;
             System.Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", this.configHome);
             Storage.Initialize("save-data");
@@ -83,19 +100,6 @@ namespace StockCar.Tests
             return (int)typeof(UI.Menus).GetField(name, Private).GetValue(null);
         }
 
-        /// <summary>Back to the title screen the fixture leaves the game on, with the first car.</summary>
-        void BackToTitle()
-        {
-            this.fixture.Run(() =>
-            {
-                RaceLogic.Instance.JustUnlockedCar = null;
-                UI.Menus.CallMainMenuAfterTransition();
-                Garage.ValidatedChoice(0);
-                Menu3DManager.Instance.ChangeFocus(this.titleFocus);
-            });
-            this.fixture.Frames(2);
-        }
-
         [Fact]
         public void SettingsPaintAndUnlockedCarsComeBackOnLoad()
         {
@@ -103,7 +107,7 @@ namespace StockCar.Tests
             this.fixture.Run(() =>
             {
                 RaceLogic race = RaceLogic.Instance;
-                byte[] progression = Progression.Instance.SaveData, settings = race.SaveDataSettings, paint = race.SaveDataPaintCustoms;
+                byte[] settings = race.SaveDataSettings, paint = race.SaveDataPaintCustoms;
                 try
                 {
                     Progression.Instance.ResetWithLoadData(new byte[] { 1, 0, 0, 1, 0, 0, 0, 0 });
@@ -132,7 +136,6 @@ namespace StockCar.Tests
                 }
                 finally
                 {
-                    Progression.Instance.ResetWithLoadData(progression);
                     race.ResetWithLoadData(settings, paint);
                 }
             });
@@ -142,120 +145,95 @@ namespace StockCar.Tests
         public void WinningWithTheChallengeSettingsUnlocksTheCarAndOpensThePaintShopWithIt()
         {
             Guide.SimulateTrialMode = false;
-            byte[] progression = this.fixture.Run(() => Progression.Instance.SaveData);
-            try
+            // UNLOCK then UNLOCK CHALLENGE on the second car starts its race.
+            this.fixture.Run(() =>
             {
-                // UNLOCK then UNLOCK CHALLENGE on the second car starts its race.
-                this.fixture.Run(() =>
-                {
-                    CallGarage();
-                    Activate((int)ItemID.GarageNext);
-                    Activate((int)ItemID.GarageUseThisCar);
-                    Assert.Equal(MenuID("IDConfirmLaunchChallenge"), Menu3DManager.Instance.FocusID);
-                    Activate((int)ItemID.ConfirmChallengeYes);
-                });
-                Assert.True(this.fixture.FramesUntil(() => !RaceLogic.Instance.PlayingFadeToBlack && !Menu3DManager.Instance.Active, 300));
+                CallGarage();
+                Activate((int)ItemID.GarageNext);
+                Activate((int)ItemID.GarageUseThisCar);
+                Assert.Equal(MenuID("IDConfirmLaunchChallenge"), Menu3DManager.Instance.FocusID);
+                Activate((int)ItemID.ConfirmChallengeYes);
+            });
+            Assert.True(this.fixture.FramesUntil(() => !RaceLogic.Instance.PlayingFadeToBlack && !Menu3DManager.Instance.Active, 300));
 
-                this.fixture.Run(() =>
-                {
-                    // A first place with another setting unlocks nothing.
-                    RaceLogic.Instance.SettingDifficulty.Value++;
-                    Assert.Null(Progression.Instance.CheckNewCarJustUnlocked());
-                    RaceLogic.Instance.SettingDifficulty.Value--;
-                    Assert.True(Progression.Instance.IsLocked(1));
-
-                    Assert.Equal(1, Progression.Instance.CheckNewCarJustUnlocked());
-                    Assert.False(Progression.Instance.IsLocked(1));
-                });
-                Assert.True(SpinWait.SpinUntil(() => File.Exists(this.SaveFile), 5000));
-
-                // After the results, the paint shop opens with the new car.
-                this.fixture.Run(() =>
-                {
-                    RaceLogic.Instance.JustUnlockedCar = 1;
-                    UI.Menus.CallMainMenuAfterTransition();
-                    Assert.Equal(MenuID("IDPaintShop"), Menu3DManager.Instance.FocusID);
-                    Assert.Null(RaceLogic.Instance.JustUnlockedCar);
-                });
-                this.fixture.Frames(1);
-                Assert.Equal(1, this.fixture.Run(() => Car.PlayerCar0.Specs.ID));
-            }
-            finally
+            this.fixture.Run(() =>
             {
-                this.fixture.Run(() => Progression.Instance.ResetWithLoadData(progression));
-                this.BackToTitle();
-            }
+                // A first place with another setting unlocks nothing.
+                RaceLogic.Instance.SettingDifficulty.Value++;
+                Assert.Null(Progression.Instance.CheckNewCarJustUnlocked());
+                RaceLogic.Instance.SettingDifficulty.Value--;
+                Assert.True(Progression.Instance.IsLocked(1));
+
+                Assert.Equal(1, Progression.Instance.CheckNewCarJustUnlocked());
+                Assert.False(Progression.Instance.IsLocked(1));
+            });
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(this.SaveFile), 5000));
+
+            // After the results, the paint shop opens with the new car.
+            this.fixture.Run(() =>
+            {
+                RaceLogic.Instance.JustUnlockedCar = 1;
+                UI.Menus.CallMainMenuAfterTransition();
+                Assert.Equal(MenuID("IDPaintShop"), Menu3DManager.Instance.FocusID);
+                Assert.Null(RaceLogic.Instance.JustUnlockedCar);
+            });
+            this.fixture.Frames(1);
+            Assert.Equal(1, this.fixture.Run(() => Car.PlayerCar0.Specs.ID));
         }
 
         [Fact]
         public void TrialSavesNothingAndRefusesLaterCarsAndTracks()
         {
-            try
+            this.fixture.Run(() =>
             {
-                this.fixture.Run(() =>
-                {
-                    SaveLoad.Save();
-                    Thread.Sleep(200);
-                    Assert.False(Directory.Exists(this.folder));
+                SaveLoad.Save();
+                Thread.Sleep(200);
+                Assert.False(Directory.Exists(this.folder));
 
-                    Menu3DManager.Instance.ChangeFocus(MenuID("IDChooseTrack"));
-                    Activate(1001);
-                    Assert.Equal(MenuID("IDChooseTrack"), Menu3DManager.Instance.FocusID);
-                    Activate(1000);
-                    Assert.Equal(MenuID("IDRace"), Menu3DManager.Instance.FocusID);
+                Menu3DManager.Instance.ChangeFocus(MenuID("IDChooseTrack"));
+                Activate(1001);
+                Assert.Equal(MenuID("IDChooseTrack"), Menu3DManager.Instance.FocusID);
+                Activate(1000);
+                Assert.Equal(MenuID("IDRace"), Menu3DManager.Instance.FocusID);
 
-                    CallGarage();
-                    Activate((int)ItemID.GarageNext);
-                    Activate((int)ItemID.GarageNext);
-                    Activate((int)ItemID.GarageUseThisCar);
-                    Assert.Equal(MenuID("IDGarage"), Menu3DManager.Instance.FocusID);
-                    Activate((int)ItemID.GaragePrevious);
-                    Activate((int)ItemID.GarageUseThisCar);
-                    Assert.Equal(MenuID("IDConfirmLaunchChallenge"), Menu3DManager.Instance.FocusID);
-                });
-            }
-            finally
-            {
-                this.BackToTitle();
-            }
+                CallGarage();
+                Activate((int)ItemID.GarageNext);
+                Activate((int)ItemID.GarageNext);
+                Activate((int)ItemID.GarageUseThisCar);
+                Assert.Equal(MenuID("IDGarage"), Menu3DManager.Instance.FocusID);
+                Activate((int)ItemID.GaragePrevious);
+                Activate((int)ItemID.GarageUseThisCar);
+                Assert.Equal(MenuID("IDConfirmLaunchChallenge"), Menu3DManager.Instance.FocusID);
+            });
         }
 
         [Fact]
         public void GarageShowsTheModelsOnTheStandAndUseThisCarMakesItThePlayers()
         {
-            byte[] progression = this.fixture.Run(() => Progression.Instance.SaveData);
-            try
+            this.fixture.Run(() =>
             {
-                this.fixture.Run(() =>
-                {
-                    Progression.Instance.ResetWithLoadData(new byte[] { 1, 0, 0, 1, 0, 0, 0, 0 });
-                    CallGarage();
-                    Activate((int)ItemID.GaragePrevious);
-                });
-                this.fixture.Frames(1);
-                Assert.Equal(7, this.fixture.Run(() => Car.PlayerCar0.Specs.ID));
+                Progression.Instance.ResetWithLoadData(new byte[] { 1, 0, 0, 1, 0, 0, 0, 0 });
+                CallGarage();
+                Activate((int)ItemID.GaragePrevious);
+            });
+            this.fixture.Frames(1);
+            Assert.Equal(7, this.fixture.Run(() => Car.PlayerCar0.Specs.ID));
 
-                // Leaving without taking it puts the player's car back.
-                this.fixture.Run(() => Menu3DManager.Instance.HandleInput(Buttons.B, Utils.Input.PressOrRelease.Press));
-                Assert.True(this.fixture.FramesUntil(() => !RaceLogic.Instance.ShowingGarageOrPaintShop && Car.PlayerCar0.Specs.ID == 0, 300));
-                Color[] icon = this.fixture.Run(() => PlayerIcon());
+            // Leaving without taking it puts the player's car back.
+            this.fixture.Run(() => Menu3DManager.Instance.HandleInput(Buttons.B, Utils.Input.PressOrRelease.Press));
+            Assert.True(this.fixture.FramesUntil(() => !RaceLogic.Instance.ShowingGarageOrPaintShop && Car.PlayerCar0.Specs.ID == 0, 300));
+            Color[] icon = this.fixture.Run(() => PlayerIcon());
 
-                this.fixture.Run(() =>
-                {
-                    CallGarage();
-                    for (int i = 0; i < 3; i++)
-                        Activate((int)ItemID.GarageNext);
-                    Activate((int)ItemID.GarageUseThisCar);
-                });
-                Assert.True(this.fixture.FramesUntil(() => !RaceLogic.Instance.ShowingGarageOrPaintShop && Menu3DManager.Instance.FocusID == MenuID("IDMain"), 300));
-                Assert.Equal(3, this.fixture.Run(() => Car.PlayerCar0.Specs.ID));
-                Assert.NotEqual(icon, this.fixture.Run(() => PlayerIcon()));
-            }
-            finally
+            this.fixture.Run(() =>
             {
-                this.fixture.Run(() => Progression.Instance.ResetWithLoadData(progression));
-                this.BackToTitle();
-            }
+                CallGarage();
+                for (int i = 0; i < 3; i++)
+                    Activate((int)ItemID.GarageNext);
+                Activate((int)ItemID.GarageUseThisCar);
+            });
+            Assert.True(this.fixture.FramesUntil(() => !RaceLogic.Instance.ShowingGarageOrPaintShop && Menu3DManager.Instance.FocusID == MenuID("IDMain"), 300));
+            Assert.Equal(3, this.fixture.Run(() => Car.PlayerCar0.Specs.ID));
+            Assert.NotEqual(icon, this.fixture.Run(() => PlayerIcon()));
         }
     }
 }
