@@ -263,7 +263,7 @@ namespace Melradex.CarTrack
             this.lastSplitIndex = index;
             this.lastSplitTime = time;
 
-            if (a == 0 && this.Lap > RaceLogic.Instance.LapCount && !Menu3DManager.Instance.ModeDemo)
+            if (a == 0 && !this.finished && this.Lap > RaceLogic.Instance.LapCount && !Menu3DManager.Instance.ModeDemo)
             {
                 this.finished = true;
                 this.finishTime = time;

@@ -145,6 +145,33 @@ namespace StockCar.Tests
                 }
                 Assert.StartsWith(Car.PlayerCar0.Rank == 0 ? "" : "+", Car.PlayerCar0.FinishGap);
             });
+
+            // The finished cars drive on over the line; their finish times stay those of their finish.
+            this.fixture.Run(() =>
+            {
+                int half = RoadTrack.Instance.AreaCount / 2;
+                Dictionary<Car, int> crossing = Car.Items.Where(c => c.FinishedRacingLaps).ToDictionary(c => c, c => c.area);
+                for (int s = 0; s < 20000 && crossing.Count > 0; s++)
+                {
+                    UpdateThread.Step();
+                    foreach (Car c in crossing.Keys.ToList())
+                        if (crossing[c] > half && c.area < half)
+                            crossing.Remove(c);
+                        else
+                            crossing[c] = c.area;
+                }
+                Assert.Empty(crossing);
+                RaceLogic race = RaceLogic.Instance;
+                double previous = 0d;
+                for (int r = 0; r < Car.Items.Count && Car.Items[race.CarAtRank(r)].FinishedRacingLaps; r++)
+                {
+                    string gap = Car.Items[race.CarAtRank(r)].FinishGap;
+                    Assert.Equal(r > 0, gap.StartsWith("+"));
+                    double seconds = r > 0 ? double.Parse(gap.Substring(1)) : 0d;
+                    Assert.True(seconds >= previous, "rank " + r + " " + gap);
+                    previous = seconds;
+                }
+            });
             this.BackToDemo();
         }
 
