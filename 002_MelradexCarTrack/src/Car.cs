@@ -424,12 +424,17 @@ namespace Melradex.CarTrack
                     c.Lap--;
         }
 
-        /// <summary>Writes every car and the camera into the update buffer, then lets drawing fill its part.</summary>
-        internal static void FillUpdateBuffer()
+        /// <summary>
+        /// Writes every car into the update buffer, places the camera from them (cameraUpdate, when
+        /// set), writes its frustum, then lets drawing fill its part.
+        /// </summary>
+        internal static void FillUpdateBuffer(Func<Camera3D.PosLookAtUp> cameraUpdate)
         {
             DisplayData.Buffer b = DisplayData.CurrentUpdate;
             foreach (Car c in items)
                 c.FillBuffer(b);
+            if (cameraUpdate != null)
+                MelradexGame.Instance.Camera.Update(cameraUpdate());
             Matrix viewProj = MelradexGame.Instance.Camera.View * MelradexGame.Instance.Camera.Proj;
             if (b.CamInfo.Frustum == null)
                 b.CamInfo.Frustum = new BoundingFrustum(viewProj);

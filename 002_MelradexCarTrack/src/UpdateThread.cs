@@ -69,18 +69,17 @@ namespace Melradex.CarTrack
         }
 
         /// <summary>
-        /// One world step: the camera (from the cars as drawing will show them this frame), the race
-        /// logic, the cars' driving while gameplay updates, then the update buffer.
+        /// One world step: the race logic, the cars' driving while gameplay updates and the window is
+        /// active (Main swaps the display buffers only then), then the update buffer with the camera
+        /// placed from the cars as drawing will show them.
         /// </summary>
         internal static void Step()
         {
             float dt = Math.Min(0.1f, (float)MelradexGame.gameTime.ElapsedGameTime.TotalSeconds);
-            if (cameraUpdate != null)
-                MelradexGame.Instance.Camera.Update(cameraUpdate());
             RaceLogic.Instance.Update();
-            if (MelradexGame.UpdateGameplay && dt > 0f)
+            if (MelradexGame.UpdateGameplay && dt > 0f && MelradexGame.Instance.IsActive)
                 Car.UpdateWorld(dt);
-            Car.FillUpdateBuffer();
+            Car.FillUpdateBuffer(cameraUpdate);
         }
     }
 }

@@ -176,6 +176,27 @@ namespace StockCar.Tests
         }
 
         /// <summary>
+        /// The chase camera: each drawn frame's camera sits at the Chase1 offset from the player's
+        /// car as that frame draws it, also at the speed of the rolling start.
+        /// </summary>
+        [Fact]
+        public void TheChaseCameraOfADrawnFrameSitsAtTheChase1OffsetFromThePlayersCar()
+        {
+            this.fixture.Run(() => { Idle(); StartRace(2); });
+            Assert.True(this.fixture.FramesUntil(() => Car.PlayerCar0.SpeedRatio > 0.5f, 600));
+            this.fixture.Run(() =>
+            {
+                Idle();
+                Car p = Car.PlayerCar0;
+                Matrix world = Car.DisplayData.CurrentDraw.WorldNotSuspended[p.ID];
+                Vector3 chase = p.Specs.CamChase1Pos;
+                Vector3 expected = world.Translation + world.Up * chase.Y - world.Forward * chase.Z;
+                Assert.InRange(Vector3.Distance(expected, MelradexGame.Instance.Camera.Pos), 0f, chase.Length() * 0.05f);
+            });
+            this.BackToDemo();
+        }
+
+        /// <summary>
         /// The caution: the player's car stopping while the car ahead races on brings the yellow
         /// flag, then a rolling restart with every car on the player's lap.
         /// </summary>
