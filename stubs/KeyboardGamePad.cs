@@ -1,7 +1,7 @@
 // Stand-in for the Xbox 360 controller, which the game is played with: when MonoGame sees no game pad
 // on pad one, the game reads this pad built from the keyboard instead. Real pads keep working.
 // Keys: arrows = left stick and D-pad, Enter = A, Escape = B, X = X, Y = Y, Space = Start,
-// Backspace = Back, Q / E = left / right shoulder, Z / C = left / right trigger, I/J/K/L = right stick.
+// Backspace = Back, Q / E = left / right shoulder, Z / C = left / right trigger.
 // A key pressed and let go between two reads (a tap while a frame draws slowly) counts as held for one read.
 using System.Collections.Generic;
 
@@ -46,7 +46,7 @@ namespace Microsoft.Xna.Framework.Input
                     down.Add(buttons[i]);
             }
 
-            return new GamePadState(Axes(k, Keys.Left, Keys.Right, Keys.Down, Keys.Up), Axes(k, Keys.J, Keys.L, Keys.K, Keys.I),
+            return new GamePadState(Axes(k, Keys.Left, Keys.Right, Keys.Down, Keys.Up), Vector2.Zero,
                 k.IsKeyDown(Keys.Z) ? 1f : 0f, k.IsKeyDown(Keys.C) ? 1f : 0f, down.ToArray());
         }
 

@@ -1,9 +1,11 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using Melradex;
 using Melradex.CarTrack;
 using Melradex.Menus3D;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Xunit;
 using ItemID = StockCar.UI.Menus.ItemID;
@@ -113,6 +115,73 @@ namespace StockCar.Tests
             this.Stick(0, -1);
             this.Press(Buttons.A);
             Assert.Equal((int)ItemID.MainRace, this.Selected);
+        }
+
+        static Color[] Pixels(Texture2D texture)
+        {
+            Color[] pixels = new Color[texture.Width * texture.Height];
+            texture.GetData(pixels);
+            return pixels;
+        }
+
+        [Fact]
+        public void AboutShowsTheSplashAndTextPanelThenBGoesBack()
+        {
+            // Up from RACE TRACK: EXIT, then ABOUT.
+            this.Stick(0, 1);
+            this.Stick(0, 1);
+            Assert.Equal((int)ItemID.MainAbout, this.Selected);
+            this.Press(Buttons.A);
+            Assert.Equal((int)ItemID.AboutOK, this.Selected);
+            this.fixture.Frames(10);
+            this.fixture.Run(() =>
+            {
+                // The panel holds the text (white, brighter than the border) and is drawn 11 items tall.
+                Menu3DItem about = (Menu3DItem)typeof(UI.Menus).GetField("aboutItem", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                Assert.Contains(Pixels(about.Texture), c => c.R == 255 && c.G == 255 && c.B == 255);
+                Assert.True(Pixels(Menu3DManager.Instance.Texture).Count(c => c.A > 0) > 6 * Menu3DManager.ItemWidth * Menu3DManager.ItemHeight);
+            });
+            this.Press(Buttons.B);
+            Assert.Equal((int)ItemID.MainRace, this.Selected);
+        }
+
+        [Fact]
+        public void PaintShopChangesTheColorNumberAndRoofOfThePlayersCar()
+        {
+            RaceLogic race = RaceLogic.Instance;
+            float color = this.fixture.Run(() => race.SettingPlayerColor().Value);
+            int number = this.fixture.Run(() => race.SettingPlayerNumber().Value), roof = this.fixture.Run(() => race.SettingDecalRoof().Value);
+            this.Stick(0, -1);
+            this.Stick(0, -1);
+            Assert.Equal((int)ItemID.MainPaintShop, this.Selected);
+            this.Press(Buttons.A);
+            Assert.True(this.fixture.FramesUntil(() => race.GarageOrPaintShop == RaceLogic.GaragePaintShop.PaintShop && !race.PlayingFadeToBlack, 300));
+            // COLOR, NUMBER and ROOF, one step right each.
+            this.Stick(1, 0);
+            this.Stick(0, -1);
+            this.Stick(1, 0);
+            this.Stick(0, -1);
+            this.Stick(1, 0);
+            this.fixture.Run(() =>
+            {
+                Car p = Car.PlayerCar0;
+                Assert.NotEqual(color, race.SettingPlayerColor().Value);
+                Assert.Equal((number + 1) % CarNumber.Textures.Length, race.SettingPlayerNumber().Value);
+                Assert.NotEqual(roof, race.SettingDecalRoof().Value);
+                Texture2D body = (Texture2D)typeof(Car).GetProperty("BodyColor", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(p);
+                Assert.Equal(Menu3DItemChoiceColor.CallbackColor.ColorByRatioStatic(race.SettingPlayerColor().Value), Pixels(body)[0]);
+                Assert.Equal(race.SettingPlayerNumber().Value, p.DriverNumber);
+                Assert.Same(CarNumber.Textures[p.DriverNumber], race.GarageNumber(p.Specs.ID));
+            });
+            this.Press(Buttons.B);
+            Assert.True(this.fixture.FramesUntil(() => Menu3DManager.Instance.CurrentMenuSelectionCallbackID == (int)ItemID.MainRace
+                && !race.PlayingFadeToBlack, 600));
+            this.fixture.Run(() =>
+            {
+                race.SettingPlayerColor().Value = color;
+                race.SettingPlayerNumber().Value = number;
+                race.SettingDecalRoof().Value = roof;
+            });
         }
 
         [Fact]
