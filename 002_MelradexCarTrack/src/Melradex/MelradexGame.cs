@@ -107,15 +107,17 @@ namespace Melradex
         }
 
         /// <summary>
-        /// Shows the camera of the last world step and updates the registered objects. A failure of
-        /// the content load is raised here, on the game's thread.
+        /// Shows the camera of the last world step while the window is active (the display buffers
+        /// are swapped only then) and updates the registered objects. A failure of the content load
+        /// is raised here, on the game's thread.
         /// </summary>
         protected override void Update(GameTime gameTime)
         {
             if (this.contentLoadException != null)
                 this.contentLoadException.Throw();
             base.Update(gameTime);
-            this.Camera.StartOfDraw();
+            if (this.IsActive)
+                this.Camera.StartOfDraw();
             ObjDrawUpdate.UpdateAll(gameTime);
         }
 
