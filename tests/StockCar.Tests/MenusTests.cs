@@ -117,7 +117,7 @@ namespace StockCar.Tests
             Assert.Equal((int)ItemID.MainRace, this.Selected);
         }
 
-        static Color[] Pixels(Texture2D texture)
+        internal static Color[] Pixels(Texture2D texture)
         {
             Color[] pixels = new Color[texture.Width * texture.Height];
             texture.GetData(pixels);

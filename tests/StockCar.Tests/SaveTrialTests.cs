@@ -89,10 +89,7 @@ namespace StockCar.Tests
         /// <summary>The "MY CAR" icon's pixels.</summary>
         static Color[] PlayerIcon()
         {
-            RenderTarget2D target = CarIcons.Instance.Texture(Car.PlayerCarIDs.X);
-            Color[] pixels = new Color[target.Width * target.Height];
-            target.GetData(pixels);
-            return pixels;
+            return MenusTests.Pixels(CarIcons.Instance.Texture(Car.PlayerCarIDs.X));
         }
 
         static int MenuID(string name)
