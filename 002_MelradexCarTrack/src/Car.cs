@@ -162,7 +162,7 @@ namespace Melradex.CarTrack
                 foreach (Car c in items)
                     if (c.finished && c.finishTime < best)
                         best = c.finishTime;
-                if (best < this.finishTime)
+                if (this.Rank > 0)
                     return "+" + (this.finishTime - best).ToString("0.000");
                 TimeSpan t = TimeSpan.FromSeconds(Math.Max(0d, this.finishTime - Math.Max(0d, greenTime)));
                 return t.Minutes.ToString("0") + ":" + t.Seconds.ToString("00") + "." + t.Milliseconds.ToString("000");
@@ -267,6 +267,14 @@ namespace Melradex.CarTrack
             {
                 this.finished = true;
                 this.finishTime = time;
+                // The race ranks cars that finish in one step by where they were before it, and keeps
+                // a finished car's rank: the finish times follow those ranks, ahead meaning no later.
+                foreach (Car c in items)
+                    if (c.finished && c.Rank < this.Rank)
+                        this.finishTime = Math.Max(this.finishTime, c.finishTime);
+                foreach (Car c in items)
+                    if (c.finished && c.Rank > this.Rank)
+                        c.finishTime = Math.Max(c.finishTime, this.finishTime);
             }
         }
         #endregion

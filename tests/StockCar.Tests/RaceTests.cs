@@ -149,6 +149,8 @@ namespace StockCar.Tests
             // The finished cars drive on over the line; their finish times stay those of their finish.
             this.fixture.Run(() =>
             {
+                RaceLogic race = RaceLogic.Instance;
+                string winner = Car.Items[race.CarAtRank(0)].FinishGap;
                 int half = RoadTrack.Instance.AreaCount / 2;
                 Dictionary<Car, int> crossing = Car.Items.Where(c => c.FinishedRacingLaps).ToDictionary(c => c, c => c.area);
                 for (int s = 0; s < 20000 && crossing.Count > 0; s++)
@@ -161,7 +163,7 @@ namespace StockCar.Tests
                             crossing[c] = c.area;
                 }
                 Assert.Empty(crossing);
-                RaceLogic race = RaceLogic.Instance;
+                Assert.Equal(winner, Car.Items[race.CarAtRank(0)].FinishGap);
                 double previous = 0d;
                 for (int r = 0; r < Car.Items.Count && Car.Items[race.CarAtRank(r)].FinishedRacingLaps; r++)
                 {
