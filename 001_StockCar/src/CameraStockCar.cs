@@ -219,10 +219,10 @@ namespace StockCar
                 float totalWeight = 0;
 
                 // Averages 20 consecutive ranks centred on the middle of the field, e.g. 30 cars
-                // gives ranks 5 to 24. The loop needs at least 20 cars with those ranks to exist.
-                int startRank = Car.Items.Count / 2 - 10;
+                // gives ranks 5 to 24; a field of fewer than 20 cars gives every rank.
+                int startRank = Math.Max(0, Car.Items.Count / 2 - 10);
 
-                while (numberOfCars < 20)
+                while (numberOfCars < 20 && startRank < Car.Items.Count)
                 {
                     // The weight uses startRank against the field's middle, not the car's distance
                     // from it, so with 30 cars it runs from 0 at rank 5 up to 1 at rank 15 and

@@ -86,8 +86,6 @@ namespace StockCar
 				// XYZ holds the position and W the yaw. Each stand is turned upright, yawed, then
 				// moved into place.
 				Matrix transform = defaultTransform * Matrix.CreateRotationY(posRot.W) * Matrix.CreateTranslation(new Vector3(posRot.X, posRot.Y, posRot.Z));
-				if (indexInfieldBoneSkip.Contains(mesh.ParentBone.Index))
-					continue;
 				Drawing3D_V2.DrawModelMesh_CustomEffect(overrideEffect, mesh, transform, overrideEffectTechnique);
 			}
 		}

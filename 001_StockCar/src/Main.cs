@@ -396,7 +396,7 @@ namespace StockCar
                 {                
                     // avatars which have an even offset - stagger back and front from the start windsor. Even rows have the same offset.
                     // Odd avatarRows stay equidistant from other avatarRows.
-                    float rotY = (2 * av + 2 * av % 2) / 80f;
+                    float rotY = (2 * av + 2 * (av % 2)) / 80f;
 
                     // Even avatars stand at 0.9 and odd ones at 1.1 of the longest car length,
                     // giving a front and a back row.
