@@ -113,7 +113,6 @@ namespace Melradex.CarTrack
         bool finished;
         double finishTime;
         readonly Skidmarks.Info skidInfo;
-        bool skidding;
 
         double[] splitTimes;
         int[] splitIndexes;
@@ -181,15 +180,6 @@ namespace Melradex.CarTrack
         public void Update_SkidInfo()
         {
             float skidRatio = MathHelper.Clamp((Math.Abs(this.slide) - 0.12f) / 0.4f, 0f, 1f);
-            if (skidRatio <= 0f)
-            {
-                // A new slide must not join onto the end of the last one.
-                if (this.skidding)
-                    this.skidInfo.Reset();
-                this.skidding = false;
-                return;
-            }
-            this.skidding = true;
             Vector3 velocity = this.forward * this.speed + this.right * this.slide;
             Vector3 across = Vector3.Cross(velocity, this.up);
             across = across.LengthSquared() > 1e-8f ? Vector3.Normalize(across) : this.right;
@@ -384,7 +374,6 @@ namespace Melradex.CarTrack
             this.WantedInput.Steer = this.WantedInput.SteerDigital = this.WantedInput.Brakes = this.WantedInput.Throttle = 0f;
             this.ClearSplits();
             this.skidInfo.Reset();
-            this.skidding = false;
             this.area = FindAreaNear(pos, RoadTrack.Instance.AreaCount - 1);
             this.UpdateTrackPosition(0f, false);
             this.FillBuffer(DisplayData.CurrentUpdate);

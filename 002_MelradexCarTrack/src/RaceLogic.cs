@@ -596,10 +596,10 @@ namespace Melradex.CarTrack
                 // shuffles the grid. Both player IDs are skipped here.
                 foreach (Car c in Car.Items)
                     if (c.ID != Car.PlayerCarIDs.X && c.ID != Car.PlayerCarIDs.Y)
-                        this.sortedIndexes.Insert(Utils.Random.Next(this.sortedIndexes.Count), c.ID);
+                        this.sortedIndexes.Insert(Utils.Random.Next(this.sortedIndexes.Count + 1), c.ID);
                 // Setting 0 places the player at a random index. Otherwise the 1-based choice
                 // becomes an index: choice 20 gives index 19, i.e. 20th on the grid.
-                this.sortedIndexes.Insert(this.SettingGridPos.Value == 0 ? Utils.Random.Next(this.sortedIndexes.Count) : RaceLogic.StartPosChoices[this.SettingGridPos.Value - 1] - 1, Car.PlayerCar0.ID);
+                this.sortedIndexes.Insert(this.SettingGridPos.Value == 0 ? Utils.Random.Next(this.sortedIndexes.Count + 1) : RaceLogic.StartPosChoices[this.SettingGridPos.Value - 1] - 1, Car.PlayerCar0.ID);
 
                 // Ranks are set from the grid order before the cars reset, so each car's start
                 // position can follow its rank.

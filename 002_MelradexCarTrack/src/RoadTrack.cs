@@ -46,7 +46,7 @@ namespace Melradex.CarTrack
 
             /// <summary>
             /// A point is inside when it is behind the start plane's normal and in front of the end
-            /// plane's. Points exactly on either plane belong to no area.
+            /// plane's. Points exactly on a line belong to the area that starts there.
             /// </summary>
             public bool Contains(Vector3 pos)
             {
@@ -54,7 +54,7 @@ namespace Melradex.CarTrack
                 Plane p = planeStartLine;
                 s = p.DotCoordinate(pos);
                 s1 = planeEndLine.DotCoordinate(pos);
-                return (s < 0 && s1 > 0);
+                return (s <= 0 && s1 > 0);
             }
         }
 
@@ -606,7 +606,7 @@ namespace Melradex.CarTrack
                         Vector3 horizontalVertex5 = vertex5 * new Vector3(1, 0, 1);
                         Vector3 vertex6 = barrierVertices[BarrierElementsPerOneBarrierBlock - 1 + (i - 0) * BarrierElementsPerOneBarrierBlock].Position;
                         Vector3 horizontalVertex6 = vertex6 * new Vector3(1, 0, 1);
-                        Vector3 normalDuplicatedFaceFront = -Vector3.Normalize(Vector3.Cross(vertex6 - horizontalVertex6, Vector3.Up));
+                        Vector3 normalDuplicatedFaceFront = -Vector3.Normalize(Vector3.Cross(vertex6 - horizontalVertex5, Vector3.Up));
 
                         barrierVertices.Add(new VertexPositionNormalTexture(
                             horizontalVertex5, normalDuplicatedFaceFront, UVBarrierDark));
@@ -633,7 +633,7 @@ namespace Melradex.CarTrack
                             Vector3 horizontalVertex5 = vertex5 * new Vector3(1, 0, 1);
                             Vector3 vertex6 = barrierVertices[BarrierElementsPerOneBarrierBlock / 2 - 1 + (i - 0) * BarrierElementsPerOneBarrierBlock].Position;
                             Vector3 horizontalVertex6 = vertex6 * new Vector3(1, 0, 1);
-                            Vector3 normalDuplicatedFaceFront = Vector3.Normalize(Vector3.Cross(vertex6 - horizontalVertex6, Vector3.Up));
+                            Vector3 normalDuplicatedFaceFront = Vector3.Normalize(Vector3.Cross(vertex6 - horizontalVertex5, Vector3.Up));
 
                             barrierVertices.Add(new VertexPositionNormalTexture(
                                 horizontalVertex5, normalDuplicatedFaceFront, UVBarrierDark));

@@ -39,9 +39,10 @@ namespace Melradex.CarTrack
 
         public static void Save()
         {
-            // Trial games never save; saving becomes true only once the worker runs SaveCallback.
+            // Trial games never save; a save asked for while one is under way is not started.
             if (!saving && !Trial.IsTrial)
             {
+                saving = true;
                 thread = new Threading.ManagedThread();
                 thread.AddTask(new Threading.ThreadTask(SaveCallback));
             }
@@ -51,13 +52,12 @@ namespace Melradex.CarTrack
         {
             try
             {
-                saving = true;
                 Storage.Save(new byte[3][] { Progression.Instance.SaveData, RaceLogic.Instance.SaveDataSettings, RaceLogic.Instance.SaveDataPaintCustoms });
-                saving = false;
-
-                thread.Kill();
             }
             catch (Exception) { }
+            // This thread is told to end before a new save may start and take its place.
+            thread.Kill();
+            saving = false;
         }
     }
 }

@@ -196,10 +196,13 @@ namespace Melradex.CarTrack
             #region Main public functions
             public void Set(Vector3 pos, Vector3 up, Vector3 forward, Vector3 right, Vector3 veloOrtho, float skidRatio)
             {
-                // A frame with no skid is dropped without advancing index, so the next skidding
-                // frame joins onto the last one recorded.
+                // A frame with no skid ends the mark, so the next skidding frame starts a new one
+                // instead of joining onto the last one recorded.
                 if (skidRatio <= 0)
+                {
+                    Reset();
                     return;
+                }
 
                 frames[index].Set(pos + up * 0.002f, forward, right, veloOrtho, skidRatio);
 

@@ -200,7 +200,17 @@ namespace StockCar.Tests
                 }
 
                 Assert.True(p.DriftCurrent > 0f && p.DriftMax >= p.DriftCurrent);
-                Assert.True((int)triangles.GetValue(null) > 0);
+                int marks = (int)triangles.GetValue(null);
+                Assert.True(marks > 0);
+
+                // A slide after a stretch without one starts a new mark: its first frame joins
+                // onto nothing.
+                p.slide = 0f;
+                p.Update_SkidInfo();
+                Place(p, 12, 0.5f, 0.8f * p.Specs.MaxSpeed);
+                p.slide = 1.2f;
+                p.Update_SkidInfo();
+                Assert.Equal(marks, (int)triangles.GetValue(null));
             });
         }
     }

@@ -68,8 +68,8 @@ namespace StockCar.Tests
             Assert.False(areas[1].Contains(inArea0));
             Assert.False(areas[7].Contains(inArea0));
 
-            // A point exactly on a line belongs to neither area it separates.
-            Assert.False(areas[0].Contains(onStartLine));
+            // A point exactly on a line belongs to the area that starts there.
+            Assert.True(areas[0].Contains(onStartLine));
             Assert.False(areas[7].Contains(onStartLine));
 
             // Past the end line of area 0 is the next area.

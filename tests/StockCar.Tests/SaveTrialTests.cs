@@ -139,6 +139,33 @@ namespace StockCar.Tests
         }
 
         [Fact]
+        public void ASaveAskedForTwiceRunsOnceAndAFailedSaveLetsTheNextOneWrite()
+        {
+            Guide.SimulateTrialMode = false;
+            FieldInfo saving = typeof(SaveLoad).GetField("saving", Private), thread = typeof(SaveLoad).GetField("thread", Private);
+            // A file where the save folder goes makes the save fail.
+            Directory.CreateDirectory(this.folder);
+            File.WriteAllText(Path.Combine(this.folder, "StockCar"), "");
+            // The second save is asked for before or after the first thread takes up its work.
+            for (int i = 0; i < 20; i++)
+            {
+                object first;
+                lock (typeof(Storage))
+                {
+                    SaveLoad.Save();
+                    first = thread.GetValue(null);
+                    SaveLoad.Save();
+                    Assert.Same(first, thread.GetValue(null));
+                }
+                Thread worker = (Thread)first.GetType().GetField("thread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(first);
+                Assert.True(SpinWait.SpinUntil(() => !worker.IsAlive && !(bool)saving.GetValue(null), 5000));
+            }
+
+            File.Delete(Path.Combine(this.folder, "StockCar"));
+            this.SaveAndWait();
+        }
+
+        [Fact]
         public void WinningWithTheChallengeSettingsUnlocksTheCarAndOpensThePaintShopWithIt()
         {
             Guide.SimulateTrialMode = false;

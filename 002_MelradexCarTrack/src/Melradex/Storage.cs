@@ -52,30 +52,23 @@ namespace Melradex
 
         /// <summary>
         /// Writes a new file beside the old one, then puts it in its place, so a save cut short
-        /// (the game quits while the save thread writes) leaves the previous save whole. A file
-        /// that cannot be written is given up without an exception: SaveLoad would otherwise
-        /// never save again.
+        /// (the game quits while the save thread writes) leaves the previous save whole.
         /// </summary>
         public static void Save(byte[][] data)
         {
             lock (typeof(Storage))
             {
-                try
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                using (BinaryWriter writer = new BinaryWriter(File.Create(path + ".tmp")))
                 {
-                    Directory.CreateDirectory(Path.GetDirectoryName(path));
-                    using (BinaryWriter writer = new BinaryWriter(File.Create(path + ".tmp")))
+                    writer.Write(data.Length);
+                    foreach (byte[] block in data)
                     {
-                        writer.Write(data.Length);
-                        foreach (byte[] block in data)
-                        {
-                            writer.Write(block.Length);
-                            writer.Write(block);
-                        }
+                        writer.Write(block.Length);
+                        writer.Write(block);
                     }
-                    File.Move(path + ".tmp", path, true);
                 }
-                catch (IOException) { }
-                catch (UnauthorizedAccessException) { }
+                File.Move(path + ".tmp", path, true);
             }
         }
 
