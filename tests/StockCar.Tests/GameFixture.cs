@@ -108,7 +108,7 @@ namespace StockCar.Tests
             {
                 string tfm = Path.GetFileName(baseDir), config = Path.GetFileName(Path.GetDirectoryName(baseDir));
                 this.Game.Content.RootDirectory = Path.GetFullPath(Path.Combine(baseDir, "..", "..", "..", "..", "..",
-                    "001_StockCar", "bin", config, tfm, "Content"));
+                    "StockCar", "bin", config, tfm, "Content"));
             }
 
             // What MonoGame's SDL loop does around each frame; those members are internal.
