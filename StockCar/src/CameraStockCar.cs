@@ -241,7 +241,7 @@ namespace StockCar
                     numberOfCars++;
                     startRank++;
                 }
-                pos /= (float)numberOfCars;
+                pos /= numberOfCars;
 
                 percentage /= totalWeight;
                 posRight /= totalWeight;

@@ -112,16 +112,16 @@ namespace StockCar
             MelradexGame.ContentLoadString = "CARS OBJ";
             // Nine body colours as ratios; cars cycle through them, so car 9 repeats car 0 (9 % 9
             // = 0) and car 42 takes index 6.
-            var whenByColor = new List<float>();
-            whenByColor.Add(Menu3DItemChoiceColor.CallbackColor.FindColorRatio(Color.Black));
-            whenByColor.Add(Menu3DItemChoiceColor.CallbackColor.FindColorRatio(Color.White));
-            whenByColor.Add(Menu3DItemChoiceColor.CallbackColor.FindColorRatio(Color.Red));
-            whenByColor.Add(0.3383f);
-            whenByColor.Add(0.4152f);
-            whenByColor.Add(Menu3DItemChoiceColor.CallbackColor.FindColorRatio(new Color(new Vector3(0f, 160f / 255f, 0f))));
-            whenByColor.Add(0.6887f);
-            whenByColor.Add(0.77843f);
-            whenByColor.Add(Menu3DItemChoiceColor.CallbackColor.FindColorRatio(new Color(new Vector3(127f / 255f, 0.2f, 0f))));
+            var bodyColorRatios = new List<float>();
+            bodyColorRatios.Add(Menu3DItemChoiceColor.CallbackColor.FindColorRatio(Color.Black));
+            bodyColorRatios.Add(Menu3DItemChoiceColor.CallbackColor.FindColorRatio(Color.White));
+            bodyColorRatios.Add(Menu3DItemChoiceColor.CallbackColor.FindColorRatio(Color.Red));
+            bodyColorRatios.Add(0.3383f);
+            bodyColorRatios.Add(0.4152f);
+            bodyColorRatios.Add(Menu3DItemChoiceColor.CallbackColor.FindColorRatio(new Color(new Vector3(0f, 160f / 255f, 0f))));
+            bodyColorRatios.Add(0.6887f);
+            bodyColorRatios.Add(0.77843f);
+            bodyColorRatios.Add(Menu3DItemChoiceColor.CallbackColor.FindColorRatio(new Color(new Vector3(127f / 255f, 0.2f, 0f))));
 
 
             // Only car 0 is a player car; -1 marks no second player.
@@ -135,7 +135,7 @@ namespace StockCar
                 // The constructor result is not kept, so the car must register itself, which
                 // Car.Items[0] relies on below.
                 new StockCar(id, new SolidTexture(
-                    Menu3DItemChoiceColor.CallbackColor.ColorByRatioStatic(whenByColor[i % whenByColor.Count])));
+                    Menu3DItemChoiceColor.CallbackColor.ColorByRatioStatic(bodyColorRatios[i % bodyColorRatios.Count])));
             }
 
             MelradexGame.ContentLoadString = "CAR ICONS";

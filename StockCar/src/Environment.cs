@@ -36,16 +36,16 @@ namespace StockCar
 				MelradexGame.ContentManager.Load<Track>(Statics.PathModelsEnv + "track1"),
 				MelradexGame.ContentManager.Load<Track>(Statics.PathModelsEnv + "track2"),
 				MelradexGame.ContentManager.Load<Track>(Statics.PathModelsEnv + "track3") };
-			List<ModelTransformsOnly> infielPlacements = new List<ModelTransformsOnly>();
+			List<ModelTransformsOnly> infieldPlacements = new List<ModelTransformsOnly>();
 			// Needs one placement asset per track, indexed in the same order as tracks.
 			for (int i = 0; i < tracks.Count; i++)
-				infielPlacements.Add(MelradexGame.ContentManager.Load<ModelTransformsOnly>(Statics.PathModelsEnv + "infieldPlacements" + i));
+				infieldPlacements.Add(MelradexGame.ContentManager.Load<ModelTransformsOnly>(Statics.PathModelsEnv + "infieldPlacements" + i));
 			BoundingBox floorBox = ((BoundingBoxes)(archsModel.Meshes["FLOORTEX"].Tag)).BBoxOriginal;
 			BoundingBox gradinBox = ((BoundingBoxes)(gradin.Meshes[0].Tag)).BBoxOriginal;
 			float gradinWidth = gradinBox.Max.X - gradinBox.Min.X;
 			RoadTrack.LoadContent(tracks, MelradexGame.ContentManager.Load<Texture2D>(Statics.PathTextures + "road1"), 0.05f, 0.01f, floorBox.Max.Y, gradinWidth, new Vector2(0.93066406f, 0.048828125f), new Vector2(0.25097656f, 0.14648438f), overrideEffect, Main.TechniqueLambert);
 			for (int i = 0; i < tracks.Count; i++)
-				new RoadTrack(i, tracks[i], infielPlacements[i], false);
+				new RoadTrack(i, tracks[i], infieldPlacements[i], false);
 			// Track 0 is made current here, before any Draw call reads RoadTrack.Instance.
 			RoadTrack.SwitchCurrent(0);
 			new Environment();

@@ -183,7 +183,7 @@ namespace StockCar
             static Menus3D.IndicatorTexture.Callback IndicatorCurrentCar;
 
             static double driftChangingTime = -1.0f;
-            static int dritfPrevious = -1;
+            static int driftPrevious = -1;
 
             static Menus3D.Menu3DDynamicScreen ResultsScreen;
 
@@ -507,7 +507,7 @@ namespace StockCar
                     if (drift == 0)
                     {
                         // During the hold, the last non-zero drift is shown instead of 0.
-                        drift = dritfPrevious;
+                        drift = driftPrevious;
                     }
                 }
 
@@ -516,7 +516,7 @@ namespace StockCar
                 // Only non-zero drift is remembered, so the hold never replays a 0.
                 if (drift > 0)
                 {
-                    dritfPrevious = drift;
+                    driftPrevious = drift;
                 }
             }
 
@@ -623,7 +623,7 @@ namespace StockCar
                         break;
 
                     case ItemID.ConfirmQuitYes:
-                        ((Microsoft.Xna.Framework.Game)MelradexGame.Instance).Exit();
+                        MelradexGame.Instance.Exit();
                         break;
 
                     case ItemID.ConfirmQuitNo:
@@ -702,8 +702,8 @@ namespace StockCar
 
                     for (i = 0; i < ResultsScreen.maxLines; i++)
                     {
-                        int CarNumber = start + i;
-                        if (CarNumber == CarTrack.Car.PlayerCar0.Rank)
+                        int rank = start + i;
+                        if (rank == CarTrack.Car.PlayerCar0.Rank)
                         {
                             // This row is highlighted as the player.
                             ResultsScreen.Selection = i;
@@ -711,10 +711,10 @@ namespace StockCar
 
                         // Ranks are mapped to car indices through RaceLogic, so rows follow
                         // finishing order.
-                        var car = CarTrack.Car.Items[CarTrack.RaceLogic.Instance.CarAtRank(CarNumber)];
+                        var car = CarTrack.Car.Items[CarTrack.RaceLogic.Instance.CarAtRank(rank)];
                         if (i < ResultsScreen.maxLines)
                         {
-                            ResultsScreen.Data[0].Add((CarNumber + 1).ToString("0"));
+                            ResultsScreen.Data[0].Add((rank + 1).ToString("0"));
                             if (car.FinishedRacingLaps)
                             {
                                 ResultsScreen.Data[1].Add(car.ID.ToString("0"));
@@ -732,9 +732,9 @@ namespace StockCar
                                 }
                                 // Names are cut to at most 10 characters to fit the 300 px column.
                                 // Shorter names are copied whole.
-                                char[] py = new char[Melradex.Utils.clampMax(name.Length, 10)];
-                                name.CopyTo(0, py, 0, py.Length);
-                                ResultsScreen.Data[3].Add(new string(py));
+                                char[] shortName = new char[Melradex.Utils.clampMax(name.Length, 10)];
+                                name.CopyTo(0, shortName, 0, shortName.Length);
+                                ResultsScreen.Data[3].Add(new string(shortName));
                                 ResultsScreen.Data[4].Add(car.FinishGap);
                             }
                             else
