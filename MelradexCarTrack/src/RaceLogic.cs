@@ -674,11 +674,8 @@ namespace Melradex.CarTrack
             if (Instance.ShowingAnySpecialScreen)
                 return;
 
-            Point screenSize;
-            {
-                Viewport vp = MelradexGame.Draw2D.Device.Viewport;
-                screenSize = new Point(vp.Width, MelradexGame.Draw2D.Device.Viewport.Height);
-            }
+            Viewport vp = MelradexGame.Draw2D.Device.Viewport;
+            Point screenSize = new Point(vp.Width, vp.Height);
             this.DrawTimeDiff(transition);
             this.DrawFlags(screenSize);
             this.DrawRaceInfoTextual(screenSize);
@@ -688,7 +685,7 @@ namespace Melradex.CarTrack
 
         private void DrawRaceInfoTextual(Point screenSize)
         {
-            const float textSmall = 0.5f, textBig = 1.5f;
+            const float textBig = 1.5f;
             const SpriteFontOutlineType outline = SpriteFontOutlineType.EightFold;
 
             Color colorFG = Color.Black, colorBG = Color.White;
@@ -702,8 +699,8 @@ namespace Melradex.CarTrack
                 {
                     // During the first half of the timer the scale is 0, so nothing shows. After
                     // that, each digit shrinks from full size to zero as its second runs out.
-                    float mtlAnim = (this.rStartTimer.ElapsedRatio * 2f).clampRatio(); // 50% timer
-                    float scale = mtlAnim < 1f ? 0f : (float)(this.rStartTimer.RemainingSeconds - (int)this.rStartTimer.RemainingSeconds);
+                    float firstHalfRatio = (this.rStartTimer.ElapsedRatio * 2f).clampRatio(); // 50% timer
+                    float scale = firstHalfRatio < 1f ? 0f : (float)(this.rStartTimer.RemainingSeconds - (int)this.rStartTimer.RemainingSeconds);
                     MelradexGame.Draw2D.DrawStringOutlined(
                         this.digits[n],
                         MelradexGame.Draw2D.FontTitle,
@@ -743,7 +740,7 @@ namespace Melradex.CarTrack
 
         private void DrawTimeDiff(float transition)
         {
-            Vector2 basePos = Vector2.UnitX * (float)MelradexGame.Draw2D.Device.Viewport.Width * 0.5f;
+            Vector2 basePos = Vector2.UnitX * MelradexGame.Draw2D.Device.Viewport.Width * 0.5f;
             // Slides the panel from just above the screen (transition 0) down to 10% of the height
             // (transition 1).
             basePos.Y = MathHelper.Lerp(-TimeDiffBG.Height / 2, MelradexGame.Draw2D.Device.Viewport.Height * 0.1f, transition);
@@ -866,19 +863,19 @@ namespace Melradex.CarTrack
 
             // A caution needs all of these: no green flag showing, no caution already out, not on
             // the final lap, no rolling start, and the setting not "NEVER".
-            bool dummy = !(this.flags[RaceLogic.greenFlag].RenderThisFrame);
-            dummy &= !this.CautionFlagOut;
-            dummy &= !this.statePlayerLastLap;
-            dummy &= !this.RollingStart;
-            dummy &= this.SettingCautionFlags.Value < 2;
+            bool throwCaution = !(this.flags[RaceLogic.greenFlag].RenderThisFrame);
+            throwCaution &= !this.CautionFlagOut;
+            throwCaution &= !this.statePlayerLastLap;
+            throwCaution &= !this.RollingStart;
+            throwCaution &= this.SettingCautionFlags.Value < 2;
 
             // A caution is thrown when the car directly ahead of the player is faster by more than
             // 0.4 in velocity ratio ("OFTEN") or 0.6 ("SELDOM"). The Rank != 0 test keeps the Rank
             // - 1 index valid.
             float diff = 0.4f;
             if (this.SettingCautionFlags.Value == 1) diff = 0.6f;
-            dummy = dummy && Car.PlayerCar0.Rank != 0 && this.sortedIndexes.Count > 0 && (Car.Items[this.sortedIndexes[Car.PlayerCar0.Rank - 1]].VeloRatio - Car.PlayerCar0.VeloRatio) > diff;
-            if (dummy)
+            throwCaution = throwCaution && Car.PlayerCar0.Rank != 0 && this.sortedIndexes.Count > 0 && (Car.Items[this.sortedIndexes[Car.PlayerCar0.Rank - 1]].VeloRatio - Car.PlayerCar0.VeloRatio) > diff;
+            if (throwCaution)
             {
                 this.stateCautionFlagOut = true;
 
@@ -976,7 +973,7 @@ namespace Melradex.CarTrack
         /// <summary>
         /// Throws if no car currently holds rank 0.
         /// </summary>
-        static Int32 FindLeader
+        static int FindLeader
         {
             get
             {

@@ -50,10 +50,8 @@ namespace Melradex.CarTrack
             /// </summary>
             public bool Contains(Vector3 pos)
             {
-                float s, s1;
-                Plane p = planeStartLine;
-                s = p.DotCoordinate(pos);
-                s1 = planeEndLine.DotCoordinate(pos);
+                float s = planeStartLine.DotCoordinate(pos);
+                float s1 = planeEndLine.DotCoordinate(pos);
                 return (s <= 0 && s1 > 0);
             }
         }
@@ -194,29 +192,29 @@ namespace Melradex.CarTrack
             // walk goes backward through the areas and wraps from area 0 to the last one.
             for (int i = 0; i < rankDivBy2; i++)
             {
-                float Longueur1M = (lengthAheadOffset) / Areas[AreaI].LengthMinSide;
+                float gapRatio = (lengthAheadOffset) / Areas[AreaI].LengthMinSide;
 
                 // Ratio is measured from the start of the current area. While the gap still fits
                 // before that start, step back inside the area.
-                if (Ratio > Longueur1M)
+                if (Ratio > gapRatio)
                 {
-                    Ratio -= Longueur1M;
+                    Ratio -= gapRatio;
                 }
                 else
                 {
                     // Otherwise carry the rest of the gap into the previous area. For example, a
                     // ratio of 0.1 in an area 50 long leaves 5. With a gap of 6, the remaining 1
                     // is taken off the end of the previous area.
-                    float LongERestA1M = (Ratio * Areas[AreaI].LengthMinSide);
+                    float lengthBeforeAreaStart = (Ratio * Areas[AreaI].LengthMinSide);
                     AreaI --;
 
                     if (AreaI < 0) AreaI = AreaCount - 1;
 
-                    float longRestA2M = lengthAheadOffset - LongERestA1M;
+                    float gapLeft = lengthAheadOffset - lengthBeforeAreaStart;
 
                     // An area shorter than the remaining gap would give a negative ratio here;
                     // only one area is ever crossed per row.
-                    Ratio = 1 - longRestA2M / Areas[AreaI].LengthMinSide;
+                    Ratio = 1 - gapLeft / Areas[AreaI].LengthMinSide;
                 }
             }
             
@@ -282,14 +280,14 @@ namespace Melradex.CarTrack
 
         public void GetInfo(int aIndex, float aRatio, out Vector3 lowX, out Vector3 topX)
         {
-            Vector3 tangeante; float length;
-            GetInfo(aIndex, aRatio, out lowX, out topX, false, out length, false, out tangeante);
+            Vector3 tangente; float length;
+            GetInfo(aIndex, aRatio, out lowX, out topX, false, out length, false, out tangente);
         }
 
         public void GetInfo(int aIndex, float aRatio, out Vector3 lowX, out Vector3 topX, out float myLength)
         {
-            Vector3 tangeante;
-            GetInfo(aIndex, aRatio, out lowX, out topX, true, out myLength, false, out tangeante);
+            Vector3 tangente;
+            GetInfo(aIndex, aRatio, out lowX, out topX, true, out myLength, false, out tangente);
         }
 
         public void GetInfo(int aIndex, float aRatio, out Vector3 lowX, out Vector3 topX, out Vector3 tangente)
@@ -430,14 +428,14 @@ namespace Melradex.CarTrack
                 List<VertexPositionNormalTexture> ret = new List<VertexPositionNormalTexture>();
 
                 Vector3 N = Vector3.UnitZ;
-                float ew = 3.686f;
-                Vector2 avRectSize = new Vector2(2 * ew, 2 * ew / AvatarCrowd.RowRatio);
+                float halfWidth = 3.686f;
+                Vector2 avRectSize = new Vector2(2 * halfWidth, 2 * halfWidth / AvatarCrowd.RowRatio);
 
-                Vector3 vertextL0 = new Vector3(-ew, 0.271f, -.116f);
-                Vector3 vertextL1 = new Vector3(+ew, 0.271f, -.116f);
+                Vector3 vertexL0 = new Vector3(-halfWidth, 0.271f, -.116f);
+                Vector3 vertexL1 = new Vector3(+halfWidth, 0.271f, -.116f);
 
-                Vector3 vertextH0 = new Vector3(-ew, 0.271f + avRectSize.Y, -.116f);
-                Vector3 vertextH1 = new Vector3(+ew, 0.271f + avRectSize.Y, -.116f);
+                Vector3 vertexH0 = new Vector3(-halfWidth, 0.271f + avRectSize.Y, -.116f);
+                Vector3 vertexH1 = new Vector3(+halfWidth, 0.271f + avRectSize.Y, -.116f);
 
                 // Ten rows from i = 18 down to 0 are built back to front. Each row sits 0.1 higher
                 // and 0.1 further back per step of i.
@@ -450,21 +448,21 @@ namespace Melradex.CarTrack
                     float ratioLR = (float)Utils.Random.Next(AvatarCrowd.AvatarGroupsPerRowCount)
                         / (float)AvatarCrowd.AvatarGroupsPerRowCount;
 
-                    Vector3 vertextCL0 = Vector3.Lerp(vertextL0, vertextL1, ratioLR);
+                    Vector3 vertexCL0 = Vector3.Lerp(vertexL0, vertexL1, ratioLR);
 
-                    Vector3 vertextCH0 = Vector3.Lerp(vertextH0, vertextH1, ratioLR);
+                    Vector3 vertexCH0 = Vector3.Lerp(vertexH0, vertexH1, ratioLR);
 
-                    VertexPositionNormalTexture ff0 = new VertexPositionNormalTexture(vertextL0 + DepthOffset, N,
+                    VertexPositionNormalTexture ff0 = new VertexPositionNormalTexture(vertexL0 + DepthOffset, N,
                     new Vector2(1 - ratioLR, 1));
-                    VertexPositionNormalTexture ff1 = new VertexPositionNormalTexture(vertextL1 + DepthOffset, N,
+                    VertexPositionNormalTexture ff1 = new VertexPositionNormalTexture(vertexL1 + DepthOffset, N,
                         new Vector2(1 - ratioLR, 1));
-                    VertexPositionNormalTexture ff2 = new VertexPositionNormalTexture(vertextH0 + DepthOffset, N,
+                    VertexPositionNormalTexture ff2 = new VertexPositionNormalTexture(vertexH0 + DepthOffset, N,
                         new Vector2(1 - ratioLR, 0));
-                    VertexPositionNormalTexture ff3 = new VertexPositionNormalTexture(vertextH1 + DepthOffset, N,
+                    VertexPositionNormalTexture ff3 = new VertexPositionNormalTexture(vertexH1 + DepthOffset, N,
                         new Vector2(1 - ratioLR, 0));
-                    VertexPositionNormalTexture ff4 = new VertexPositionNormalTexture(vertextCL0 + DepthOffset, N,
+                    VertexPositionNormalTexture ff4 = new VertexPositionNormalTexture(vertexCL0 + DepthOffset, N,
                         new Vector2(1, 1));
-                    VertexPositionNormalTexture ff5 = new VertexPositionNormalTexture(vertextCH0 + DepthOffset, N,
+                    VertexPositionNormalTexture ff5 = new VertexPositionNormalTexture(vertexCH0 + DepthOffset, N,
                         new Vector2(1, 0));
                     // Each row is two quads of six vertices, split at the random point, with U
                     // running in opposite directions. That is 12 vertices per row and 120 per
@@ -533,7 +531,7 @@ namespace Melradex.CarTrack
                 // The texture V scale is the road width at the start line times the texture's
                 // height/width ratio. This keeps the road texture's aspect: one tile covers one
                 // road width of length.
-                float totalLength = Vector3.Distance(Areas[0].splineLow.GetByRatio(0), Areas[0].splineTop.GetByRatio(0)) * roadTexHWratio;
+                float textureLength = Vector3.Distance(Areas[0].splineLow.GetByRatio(0), Areas[0].splineTop.GetByRatio(0)) * roadTexHWratio;
                 foreach (AreaSpline spl in Areas)
                 {
                     // An area shorter than areaLen gets no road vertices of its own; the strip
@@ -543,13 +541,13 @@ namespace Melradex.CarTrack
                     for (int j = 0; j < numberOfTrackBlocks; j++)
                     {
                         {
-                            float delta = (float)j * trackBlockRatio;
+                            float delta = j * trackBlockRatio;
                             Vector3 low = spl.splineLow.GetByRatio(delta);
                             Vector3 top = spl.splineTop.GetByRatio(delta);
                             // The normal is the low tangent crossed with the top-to-low direction,
                             // giving the road's up side.
                             Vector3 normal = Vector3.Normalize(Vector3.Cross(spl.splineLow.Tangente(delta, 0.001f), low - top));
-                            float v = pointer / totalLength;
+                            float v = pointer / textureLength;
                                 TrackVertices.Add(new VertexPositionNormalTexture(
                                     top, normal, new Vector2(1, v)));
                                 TrackVertices.Add(new VertexPositionNormalTexture(
@@ -586,7 +584,7 @@ namespace Melradex.CarTrack
                     Vector3 loadingPointLOW = Areas[0].splineLow.GetByRatio(0);
                     Vector3 loadingPointHIGH = Areas[0].splineTop.GetByRatio(0);
                     Vector3 normal = Vector3.Normalize(Vector3.Cross(Areas[0].splineLow.Tangente(0, 0.001f), loadingPointLOW - loadingPointHIGH));
-                    float v = pointer / totalLength;
+                    float v = pointer / textureLength;
                     TrackVertices.Add(new VertexPositionNormalTexture(
                         loadingPointHIGH, normal, new Vector2(1, v)));
                     TrackVertices.Add(new VertexPositionNormalTexture(
@@ -673,7 +671,7 @@ namespace Melradex.CarTrack
                         Vector3 low0 = Areas[0].splineLow.GetByRatio(0);
                         Vector3 high0 = Areas[0].splineTop.GetByRatio(0);
                         Vector3 center = (low0 + high0) / 2;
-                        Vector3 I = (high0 - low0) / 1;
+                        Vector3 I = high0 - low0;
                         // The tangent step is the start texture's length as a fraction of area 0,
                         // so the arch aligns over that stretch.
                         Vector3 N = Vector3.Normalize(Areas[0].splineLow.Tangente(0, startTextureLength / Areas[0].LengthMinSide));
