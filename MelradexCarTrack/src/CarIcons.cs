@@ -10,7 +10,7 @@ namespace Melradex.CarTrack
     /// </summary>
     public class CarIcons
     {
-        #region data first ids_rule
+        #region static data
         // Static
         readonly static Point carSize = new Point(300, 75);
         readonly public static Vector2 Origin = new Vector2(carSize.X / 2, carSize.Y / 2);
@@ -64,7 +64,7 @@ namespace Melradex.CarTrack
         public Rectangle SourceRectangle(int carID)
         {
             return (carID == Car.PlayerCarIDs.X) ?
-                ((Texture2D)renderPlayer).Bounds :
+                renderPlayer.Bounds :
                 new Rectangle((carID % carsInOneRow) * (carSize.X), ((carID / carsInOneRow) ) * (carSize.Y) + ((DeferredRender) ? 0 : 1), carSize.X, carSize.Y);
         }
         #endregion
@@ -74,7 +74,7 @@ namespace Melradex.CarTrack
         {
             if (!PlayerIconMustBeRedrawn)
             {
-                float ratio = (float)MelradexGame.Draw2D.Device.Viewport.Width / ((Texture2D)render).Width;
+                float ratio = (float)MelradexGame.Draw2D.Device.Viewport.Width / render.Width;
                 MelradexGame.Draw2D.SpriteBatch.Draw(render, 0 * Vector2.One * 200, null, Color.White, 0, Vector2.Zero, ratio, SpriteEffects.None, 0);
                 MelradexGame.Draw2D.SpriteBatch.Draw(renderPlayer, Vector2.Zero, null, Color.White, 0, Vector2.Zero, ratio, SpriteEffects.None, 0);
             }

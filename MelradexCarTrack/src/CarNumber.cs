@@ -19,7 +19,7 @@ namespace Melradex.CarTrack
 
         public static Texture2D[] Textures;
         static PreRenderTargetOnce[] Renders;
-        static int drawns;
+        static int drawnCount;
 
         /// <summary>
         /// Sets up 100 one-shot render targets. Their textures are usable only once Ready is true.
@@ -27,7 +27,7 @@ namespace Melradex.CarTrack
         public static void LoadContent()
         {
             ready = false;
-            CarNumber.drawns = 0;
+            CarNumber.drawnCount = 0;
             Renders = new PreRenderTargetOnce[100];
             Textures = new Texture2D[Renders.Length];
 
@@ -44,7 +44,7 @@ namespace Melradex.CarTrack
 
             // Each call draws the next number, from 0 up. This relies on the targets rendering in
             // index order, so that Textures[i] shows i.
-            String nameToPrint = CarNumber.drawns++.ToString("0");
+            String nameToPrint = CarNumber.drawnCount++.ToString("0");
 
             MelradexGame.Draw2D.SpriteBatch.Begin();
 
@@ -56,7 +56,7 @@ namespace Melradex.CarTrack
             MelradexGame.Draw2D.SpriteBatch.End();
 
             // Ready becomes true after the hundredth draw.
-            if (CarNumber.drawns == Renders.Length) ready = true;
+            if (CarNumber.drawnCount == Renders.Length) ready = true;
         }
     }
 }

@@ -181,14 +181,14 @@ namespace Melradex.CarTrack
 
                 MelradexGame.Draw2D.DrawStringOutlined(this.label, RaceLogic.FontBig,
                     Utils.PointToVec2(this.Texture.Bounds.Center) + Vector2.UnitY * this.Texture.Height * (isTwoLines ? .15f : .05f)
-                    - Vector2.UnitX * (float)this.Texture.Width * .03f,
+                    - Vector2.UnitX * this.Texture.Width * .03f,
                     this.LabelColor, this.Texture.Width / 375f, 4, SpriteEffects.FlipVertically);
 
                 if (isTwoLines)
                 {
                     MelradexGame.Draw2D.DrawStringOutlined(this.labelSmall, MelradexGame.Draw2D.FontTitle,
                     Utils.PointToVec2(this.Texture.Bounds.Center) - Vector2.UnitY * this.Texture.Height * .3f
-                    - Vector2.UnitX * (float)this.Texture.Width * .05f,
+                    - Vector2.UnitX * this.Texture.Width * .05f,
                     this.LabelColor, 1.6f * this.Texture.Width / 375f, 4, SpriteEffects.FlipVertically);
                 }
 

@@ -244,41 +244,41 @@ namespace Melradex.CarTrack
             // Rows 0 to 6 are drawn: the title, then CommonPrompt's labels.
             int nLines = CountLines(myself.Name);
 
-            var restSplit = LockCondition.CommonPrompt.Split(Utils.newLineChar);
+            var labelSplit = LockCondition.CommonPrompt.Split(Utils.newLineChar);
             var nameSplit = myself.Name.Split(Utils.newLineChar);
 
             for (int i = 0; i < nLines; i++)
             {
                 var color = (i == 0) ? Color.Red : ((i == 1) ? Color.Gold : Color.White);
-                var change = (i == 0) ? LockCondition.Title : restSplit[i - 1];
+                var label = (i == 0) ? LockCondition.Title : labelSplit[i - 1];
 
-                var size = MelradexGame.Draw2D.Font.MeasureString(change);
+                var size = MelradexGame.Draw2D.Font.MeasureString(label);
                 // Rows are spread over three line heights around 55% of the panel height, with row
                 // i offset in proportion to (i - nLines/2) / nLines.
                 var linePosY = myself.settings.Height * (0.55f) + MelradexGame.Draw2D.Font.LineSpacing * 3 * ((i - nLines / 2f) / nLines);
 
-                var mytransition = 0.6f;
+                var textScale = 0.6f;
 
                 var leftColumnWidth = myself.settings.Width * 0.4f;
 
-                var x = ((i == 0 || i == 1) ? leftColumnWidth : myself.settings.Width * 0.1f + size.X * mytransition / 2f);
+                var x = ((i == 0 || i == 1) ? leftColumnWidth : myself.settings.Width * 0.1f + size.X * textScale / 2f);
 
                 MelradexGame.Draw2D.DrawStringOutlined(
-                    change, MelradexGame.Draw2D.Font,
-                    new Vector2(x, linePosY), color, mytransition, 2);
+                    label, MelradexGame.Draw2D.Font,
+                    new Vector2(x, linePosY), color, textScale, 2);
 
                 // Rows 2 and up carry a challenge value, which is nameSplit[i + 1]. The title and
                 // its three newlines take up nameSplit entries 0 to 3.
                 if (i >= 2)
                 {
                     // render goal to the right
-                    var change2 = nameSplit[i + 1];
-                    var size2 = MelradexGame.Draw2D.Font.MeasureString(change2);
+                    var value = nameSplit[i + 1];
+                    var valueSize = MelradexGame.Draw2D.Font.MeasureString(value);
 
                     MelradexGame.Draw2D.DrawStringOutlined(
-                        change2, MelradexGame.Draw2D.Font,
-                        new Vector2(((i == 2) ? leftColumnWidth : myself.settings.Width / 2 + size2.X * mytransition / 2f), linePosY),
-                        Color.Gold, mytransition, 2);
+                        value, MelradexGame.Draw2D.Font,
+                        new Vector2(((i == 2) ? leftColumnWidth : myself.settings.Width / 2 + valueSize.X * textScale / 2f), linePosY),
+                        Color.Gold, textScale, 2);
                 }
             }
         }
