@@ -272,7 +272,7 @@ namespace Melradex.CarTrack
         #region Track geometry (per track, cached)
         static RoadTrack cachedTrack;
         static Plane[] startPlanes;
-        static float[] areaStart, areaLength, areaReach;
+        static float[] areaStart, areaLength, areaReachSquared;
         static Vector3[] areaCentre;
         internal static float TrackLength;
         /// <summary>Whether the low edge is the inside of the turns (the shorter edge).</summary>
@@ -288,7 +288,7 @@ namespace Melradex.CarTrack
             areaStart = new float[count];
             areaLength = new float[count];
             areaCentre = new Vector3[count];
-            areaReach = new float[count];
+            areaReachSquared = new float[count];
             float total = 0f;
             for (int i = 0; i < count; i++)
             {
@@ -297,7 +297,7 @@ namespace Melradex.CarTrack
                 track.GetInfo(i, 1f, out low1, out top1);
                 areaCentre[i] = (low + top + low1 + top1) / 4f;
                 // Twice the distance to the area's farthest corner, squared.
-                areaReach[i] = 4f * Math.Max(Math.Max(Vector3.DistanceSquared(areaCentre[i], low), Vector3.DistanceSquared(areaCentre[i], top)),
+                areaReachSquared[i] = 4f * Math.Max(Math.Max(Vector3.DistanceSquared(areaCentre[i], low), Vector3.DistanceSquared(areaCentre[i], top)),
                     Math.Max(Vector3.DistanceSquared(areaCentre[i], low1), Vector3.DistanceSquared(areaCentre[i], top1)));
                 // The same plane as the area's start line (RoadTrack.AreaSpline): inside is behind its normal.
                 startPlanes[i] = new Plane(low, top, top + Vector3.Up);
@@ -336,7 +336,7 @@ namespace Melradex.CarTrack
         static bool InArea(int a, Vector3 pos)
         {
             return startPlanes[a].DotCoordinate(pos) <= 1e-4f && startPlanes[(a + 1) % startPlanes.Length].DotCoordinate(pos) >= -1e-4f
-                && Vector3.DistanceSquared(pos, areaCentre[a]) < areaReach[a];
+                && Vector3.DistanceSquared(pos, areaCentre[a]) < areaReachSquared[a];
         }
 
         /// <summary>Signed distance from one car to another along the lap, wrapped to half a lap.</summary>

@@ -19,12 +19,12 @@ namespace Melradex.CarTrack
         const float LaneSpeed = 0.3f;
 
         /// <summary>Per bot: the lane it wants, the lane it steers for (moving towards the wanted one), seconds before it may change again, its own pace.</summary>
-        static float[] lane, laneNow, laneWait, jitter;
+        static float[] wantedLane, laneNow, laneWait, jitter;
 
         public static void LoadContent()
         {
             int count = Car.Items.Count;
-            lane = new float[count];
+            wantedLane = new float[count];
             laneNow = new float[count];
             laneWait = new float[count];
             jitter = new float[count];
@@ -37,18 +37,18 @@ namespace Melradex.CarTrack
         /// <summary>Forgets every bot's lane: each takes the lane it is in once the start has rolled.</summary>
         public static void Reset()
         {
-            if (lane == null)
+            if (wantedLane == null)
                 return;
-            for (int i = 0; i < lane.Length; i++)
+            for (int i = 0; i < wantedLane.Length; i++)
             {
-                lane[i] = -1f;
+                wantedLane[i] = -1f;
                 laneWait[i] = 0f;
             }
         }
 
         internal static void Update(float dt)
         {
-            if (lane == null)
+            if (wantedLane == null)
                 return;
             bool rolling = RaceLogic.Instance.RollingStart;
             bool demo = Menu3DManager.Instance.ModeDemo;
@@ -60,17 +60,17 @@ namespace Melradex.CarTrack
                 int i = c.ID;
                 if (rolling)
                 {
-                    lane[i] = -1f;
+                    wantedLane[i] = -1f;
                     continue;
                 }
                 // Out of the rolling start, the two grid columns spread to two lanes.
-                if (lane[i] < 0f)
+                if (wantedLane[i] < 0f)
                 {
-                    lane[i] = c.Rank % 2 == 0 ? Lanes[1] : Lanes[2];
+                    wantedLane[i] = c.Rank % 2 == 0 ? Lanes[1] : Lanes[2];
                     laneNow[i] = c.RatioLow;
                 }
                 laneWait[i] = Math.Max(0f, laneWait[i] - dt);
-                laneNow[i] += MathHelper.Clamp(lane[i] - laneNow[i], -LaneSpeed * dt, LaneSpeed * dt);
+                laneNow[i] += MathHelper.Clamp(wantedLane[i] - laneNow[i], -LaneSpeed * dt, LaneSpeed * dt);
                 float pace = (c.IsPlayer ? 0f : jitter[i]) * (demo ? 0.004f : 0.025f);
                 // The demo race keeps its pack together: a bot left behind catches up.
                 if (demo && GapAhead(c) > 0.6f)
@@ -79,26 +79,26 @@ namespace Melradex.CarTrack
             }
         }
 
-        static void Drive(Car c, float dt, int difficulty, float paceJitter)
+        static void Drive(Car c, float dt, int difficulty, float paceOffset)
         {
             CarSpecifications s = c.Specs;
             RoadTrack track = RoadTrack.Instance;
             float v = Math.Max(c.speed, 0f);
-            float target = s.MaxSpeed * (Pace[difficulty] + paceJitter);
+            float target = s.MaxSpeed * (Pace[difficulty] + paceOffset);
 
             // Slower cars ahead: change lane if another is clearer, otherwise follow.
             Car blocker = null;
             float blockerDistance = float.MaxValue;
-            float myClear = Clearance(c, lane[c.ID], out blocker, out blockerDistance);
+            float myClear = Clearance(c, wantedLane[c.ID], out blocker, out blockerDistance);
             float gap = blockerDistance - (s.Length + (blocker != null ? blocker.Specs.Length : 0f)) / 2f;
             if (blocker != null && blocker.speed < target && gap < 0.6f)
             {
                 if (laneWait[c.ID] <= 0f)
                 {
-                    float bestLane = lane[c.ID], best = myClear;
+                    float bestLane = wantedLane[c.ID], best = myClear;
                     foreach (float l in Lanes)
                     {
-                        if (Math.Abs(l - lane[c.ID]) > 0.3f)
+                        if (Math.Abs(l - wantedLane[c.ID]) > 0.3f)
                             continue;
                         Car other;
                         float d;
@@ -109,9 +109,9 @@ namespace Melradex.CarTrack
                             bestLane = l;
                         }
                     }
-                    if (bestLane != lane[c.ID])
+                    if (bestLane != wantedLane[c.ID])
                     {
-                        lane[c.ID] = bestLane;
+                        wantedLane[c.ID] = bestLane;
                         laneWait[c.ID] = LaneChangeWait;
                     }
                 }
@@ -122,19 +122,19 @@ namespace Melradex.CarTrack
             else if (laneWait[c.ID] <= 0f)
             {
                 // Free: back towards the inside of the turns, the shorter way round.
-                float inner = lane[c.ID] + (Car.LowIsInside ? -0.25f : 0.25f);
+                float inner = wantedLane[c.ID] + (Car.LowIsInside ? -0.25f : 0.25f);
                 Car other;
                 float d;
                 if (inner >= Lanes[0] && inner <= Lanes[Lanes.Length - 1] && Clearance(c, inner, out other, out d) > 1f && SideIsFree(c, inner))
                 {
-                    lane[c.ID] = inner;
+                    wantedLane[c.ID] = inner;
                     laneWait[c.ID] = LaneChangeWait;
                 }
             }
 
             // Slow for the turns ahead: the sharpness gives the turn's curvature over an area's
             // length, the grip a speed for it, the brakes how early to reach that speed.
-            float meanArea = Car.TrackLength / track.AreaCount;
+            float meanAreaLength = Car.TrackLength / track.AreaCount;
             Vector3 low, top;
             float sharpness;
             int area = c.area;
@@ -143,7 +143,7 @@ namespace Melradex.CarTrack
             {
                 track.GetTrackInfoAheadOfUs(area, ratio, d, out low, out top, out sharpness);
                 float angle = (float)Math.Acos(MathHelper.Clamp(1f - 4f * sharpness / MathHelper.Pi, -1f, 1f));
-                float curvature = angle / meanArea;
+                float curvature = angle / meanAreaLength;
                 if (curvature < 1e-4f)
                     continue;
                 float corner = (float)Math.Sqrt(s.Grip * GripUse[difficulty] / curvature);

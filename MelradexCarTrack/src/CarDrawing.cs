@@ -177,7 +177,7 @@ namespace Melradex.CarTrack
             const float lift = 0.0008f;
             float roofX = MathHelper.Lerp(box.Min.X, box.Max.X, 0.41f);
             float numberWidth = size.Y * 0.55f, numberHeight = numberWidth * CarNumber.Size.Y / CarNumber.Size.X;
-            float decal = size.Y * 0.26f;
+            float decalSize = size.Y * 0.26f;
 
             GraphicsDevice device = effect.GraphicsDevice;
             BlendState blend = device.BlendState;
@@ -191,9 +191,9 @@ namespace Melradex.CarTrack
 
             // On the roof, read from behind: the number ahead, the decal on its background behind.
             Vector3 roofCenter = new Vector3(roofX, (box.Min.Y + box.Max.Y) / 2, box.Max.Z + lift);
-            DrawQuad(number, roofCenter + Vector3.UnitX * decal / 2, -Vector3.UnitY, Vector3.UnitX, numberWidth * 1.15f, numberHeight * 1.15f);
-            DrawQuad(Decals.Background, roofCenter - Vector3.UnitX * numberHeight * 1.15f / 2, -Vector3.UnitY, Vector3.UnitX, decal, decal);
-            DrawQuad(roof, roofCenter - Vector3.UnitX * numberHeight * 1.15f / 2 + Vector3.UnitZ * lift, -Vector3.UnitY, Vector3.UnitX, decal, decal);
+            DrawQuad(number, roofCenter + Vector3.UnitX * decalSize / 2, -Vector3.UnitY, Vector3.UnitX, numberWidth * 1.15f, numberHeight * 1.15f);
+            DrawQuad(Decals.Background, roofCenter - Vector3.UnitX * numberHeight * 1.15f / 2, -Vector3.UnitY, Vector3.UnitX, decalSize, decalSize);
+            DrawQuad(roof, roofCenter - Vector3.UnitX * numberHeight * 1.15f / 2 + Vector3.UnitZ * lift, -Vector3.UnitY, Vector3.UnitX, decalSize, decalSize);
             // On the doors, low on the sides, read from each side.
             Vector3 door = new Vector3((box.Min.X + box.Max.X) / 2, 0, MathHelper.Lerp(box.Min.Z, box.Max.Z, 0.27f));
             DrawQuad(number, door + Vector3.UnitY * (box.Max.Y + lift), -Vector3.UnitX, Vector3.UnitZ, numberWidth, numberHeight);

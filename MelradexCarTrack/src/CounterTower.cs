@@ -96,10 +96,10 @@ namespace Melradex.CarTrack
 
         /// <summary>
         /// Draws the tower into TargetNormalDepth (normal-depth pass: the labels are redrawn first) or
-        /// TargetScene (colour pass), the sides with technique0 and the fronts with technique1, and
+        /// TargetScene (colour pass), the sides with sideTechnique and the fronts with frontTechnique, and
         /// leaves that target set for the edge pass.
         /// </summary>
-        public void Draw(bool isColorPass, string technique0, string technique1)
+        public void Draw(bool isColorPass, string sideTechnique, string frontTechnique)
         {
             GraphicsDevice device = MelradexGame.Draw2D.Device;
             if (!isColorPass)
@@ -118,8 +118,8 @@ namespace Melradex.CarTrack
             this.effect.Parameters["View"].SetValue(this.view);
             this.effect.Parameters["Projection"].SetValue(this.proj);
             this.effect.Parameters["Texture"].SetValue(this.labels);
-            this.DrawFaces(device, this.sides, technique0);
-            this.DrawFaces(device, this.fronts, technique1);
+            this.DrawFaces(device, this.sides, sideTechnique);
+            this.DrawFaces(device, this.fronts, frontTechnique);
             light.SetValue(previousLight);
             this.effect.Parameters["Texture"].SetValue(Car.PaletteTexture);
         }

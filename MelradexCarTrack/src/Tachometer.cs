@@ -45,27 +45,27 @@ namespace Melradex.CarTrack
 
             // The disc: its face (radius 1, at z 0) and its rim down to z -0.2, the face texture's
             // dark border giving the rim its colour.
-            List<VertexPositionNormalTexture> d = new List<VertexPositionNormalTexture>();
+            List<VertexPositionNormalTexture> discVertices = new List<VertexPositionNormalTexture>();
             Vector2 rimUV = new Vector2(0.5f, 0.005f);
             for (int s = 0; s < Segments; s++)
             {
-                Vector3 a = Angle(MathHelper.TwoPi * s / Segments), b = Angle(MathHelper.TwoPi * (s + 1) / Segments);
-                d.Add(new VertexPositionNormalTexture(Vector3.Zero, Vector3.UnitZ, new Vector2(0.5f)));
-                d.Add(new VertexPositionNormalTexture(a, Vector3.UnitZ, FaceUV(a)));
-                d.Add(new VertexPositionNormalTexture(b, Vector3.UnitZ, FaceUV(b)));
+                Vector3 a = PointOnCircle(MathHelper.TwoPi * s / Segments), b = PointOnCircle(MathHelper.TwoPi * (s + 1) / Segments);
+                discVertices.Add(new VertexPositionNormalTexture(Vector3.Zero, Vector3.UnitZ, new Vector2(0.5f)));
+                discVertices.Add(new VertexPositionNormalTexture(a, Vector3.UnitZ, FaceUV(a)));
+                discVertices.Add(new VertexPositionNormalTexture(b, Vector3.UnitZ, FaceUV(b)));
                 Vector3 down = -0.2f * Vector3.UnitZ;
                 foreach (Vector3 p in new Vector3[] { a, b, a + down, a + down, b, b + down })
-                    d.Add(new VertexPositionNormalTexture(p, new Vector3(p.X, p.Y, 0), rimUV));
+                    discVertices.Add(new VertexPositionNormalTexture(p, new Vector3(p.X, p.Y, 0), rimUV));
             }
-            this.disc = d.ToArray();
+            this.disc = discVertices.ToArray();
             // The needle, pointing up along +Y from the centre, a little above the face, and its hub.
-            List<VertexPositionNormalTexture> n = new List<VertexPositionNormalTexture>();
-            Prism(n, new Vector3(-0.04f, -0.15f, 0.02f), new Vector3(0.04f, 0.85f, 0.08f));
-            Prism(n, new Vector3(-0.1f, -0.1f, 0.02f), new Vector3(0.1f, 0.1f, 0.12f));
-            this.needle = n.ToArray();
+            List<VertexPositionNormalTexture> needleVertices = new List<VertexPositionNormalTexture>();
+            Prism(needleVertices, new Vector3(-0.04f, -0.15f, 0.02f), new Vector3(0.04f, 0.85f, 0.08f));
+            Prism(needleVertices, new Vector3(-0.1f, -0.1f, 0.02f), new Vector3(0.1f, 0.1f, 0.12f));
+            this.needle = needleVertices.ToArray();
         }
 
-        static Vector3 Angle(float a)
+        static Vector3 PointOnCircle(float a)
         {
             return new Vector3((float)Math.Sin(a), (float)Math.Cos(a), 0);
         }
@@ -135,7 +135,7 @@ namespace Melradex.CarTrack
             }
         }
 
-        /// <summary>The dial's face: a dark disc, ticks every 20 mph with their numbers, once.</summary>
+        /// <summary>The dial's face: a dark disc, ticks every 10 mph, numbered every 20, once.</summary>
         void DrawFace(GraphicsDevice device)
         {
             SpriteBatch batch = MelradexGame.Draw2D.SpriteBatch;
