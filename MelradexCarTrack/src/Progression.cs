@@ -194,7 +194,7 @@ namespace Melradex.CarTrack
                     prompts[i].settings.Height = (int)(prompts[i].settings.Height * factor);
                     prompts[i].settings.Scale.Z *= factor;
                     prompts[i].settings.CustomPreRenderCallback = PreRenderCallback;
-                    prompts[i].settings.ColorOverriden = Vector3.One;
+                    prompts[i].settings.ColorOverridden = Vector3.One;
                     prompts[i].PositionY = 0.33f;
                 }
             }

@@ -334,7 +334,7 @@ namespace Melradex.CarTrack
                 // compares the incoming and outgoing directions around the looked-ahead point.
                 GetInfo((aIndex - 1 + AreaCount) % AreaCount, aRatio, out V0, out V);
                 GetInfo((aIndex + 1) % AreaCount, aRatio, out V1, out V);
-                signedAngle_TurnSharpness = MyMath.DotProducts_MultiplyedByPiOver2_BetweenVectors
+                signedAngle_TurnSharpness = MyMath.DotProducts_MultipliedByPiOver2_BetweenVectors
                     (Vector3.Normalize(V1 - lowX), Vector3.Normalize(lowX - V0));
             }
 

@@ -377,7 +377,7 @@ namespace StockCar
                 var notInTrialPrompt = new Menus3D.GameplayPrompt(Menus3D.Menu3DManager.PromptY - 0.25f, IndicatorNotAvailableInTrial);
                 notInTrialPrompt.settings.RotateLeft = false;
                 notInTrialPrompt.settings.PosLeftMax = 0;
-                notInTrialPrompt.settings.ColorOverriden = Color.Red.ToVector3();
+                notInTrialPrompt.settings.ColorOverridden = Color.Red.ToVector3();
                 notInTrialPrompt.settings.GapPixelStartX /= 4;
 
                 new Menus3D.IndicatorTexture(Menus3D.Menu3DManager.PromptY - 0.3f, IndicatorCurrentCar);

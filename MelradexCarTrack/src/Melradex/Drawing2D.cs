@@ -84,13 +84,13 @@ namespace Melradex
                 DefaultOutlineWidth, SpriteEffects.None);
         }
 
-        void DrawOutlined(string text, SpriteFont font, Vector2 position, Color color, float scale, Point[] directions, int width, SpriteEffects effects)
+        void DrawOutlined(string text, SpriteFont font, Vector2 position, Color color, float scale, Point[] directions, int outlineWidth, SpriteEffects effects)
         {
             Vector2 origin = font.MeasureString(text) / 2f;
             // The outline fades with the text.
             Color outlineColor = Color.Black * (color.A / 255f);
             foreach (Point d in directions)
-                this.SpriteBatch.DrawString(font, text, position + new Vector2(d.X, d.Y) * width, outlineColor, 0f, origin, scale, effects, 0f);
+                this.SpriteBatch.DrawString(font, text, position + new Vector2(d.X, d.Y) * outlineWidth, outlineColor, 0f, origin, scale, effects, 0f);
             this.SpriteBatch.DrawString(font, text, position, color, 0f, origin, scale, effects, 0f);
         }
     }

@@ -19,7 +19,7 @@ namespace Melradex
         readonly Action<GameTime> endFindPadCallback;
         readonly Action<GameTime, Buttons, PressOrRelease> buttonActionCallback;
         GamePadState current, previous;
-        /// <summary>Whether the player's pad is the keyboard stand-in (no real pad one was connected).</summary>
+        /// <summary>Whether the player's pad is the keyboard (no pad was connected).</summary>
         bool keyboardPad;
 
         public InputV3(Action<GameTime> endFindPadCallback, Action<GameTime, Buttons, PressOrRelease> buttonActionCallback)
@@ -85,7 +85,7 @@ namespace Melradex
         }
 
         public bool PadIndexFound { get; protected set; }
-        /// <summary>The player's pad went away (the keyboard stand-in never does).</summary>
+        /// <summary>The player's pad went away (the keyboard never does).</summary>
         public bool SinglePadDisconnected { get; protected set; }
         public PlayerIndex PlayerIndex { get { return this.playerIndex; } }
         public Vector2 StickLeft { get; protected set; }

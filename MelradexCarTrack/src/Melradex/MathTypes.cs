@@ -25,7 +25,7 @@ namespace Melradex
         /// How much two unit vectors turn from one to the other, from 0 (same direction) to
         /// PiOver2 (opposite): (1 - dot) / 2 * PiOver2.
         /// </summary>
-        public static float DotProducts_MultiplyedByPiOver2_BetweenVectors(Vector3 a, Vector3 b)
+        public static float DotProducts_MultipliedByPiOver2_BetweenVectors(Vector3 a, Vector3 b)
         {
             return (1f - MathHelper.Clamp(Vector3.Dot(a, b), -1f, 1f)) / 2f * MathHelper.PiOver2;
         }

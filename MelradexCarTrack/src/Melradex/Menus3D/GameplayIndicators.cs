@@ -145,13 +145,13 @@ namespace Melradex.Menus3D
 
         protected override void DrawLabel()
         {
-            int h = this.settings.Height, picture = 0;
+            int h = this.settings.Height, pictureWidth = 0;
             if (this.callback.ButtonTexture != MelradexGame.Draw2D.BlankTex)
             {
-                picture = h;
+                pictureWidth = h;
                 MelradexGame.Draw2D.SpriteBatch.Draw(this.callback.ButtonTexture, new Rectangle(h / 2, h / 8, h * 3 / 4, h * 3 / 4), Color.White);
             }
-            this.DrawText(this.Name, MelradexGame.Draw2D.Font, new Rectangle(picture, 0, this.settings.Width - picture, h), Color.White, false);
+            this.DrawText(this.Name, MelradexGame.Draw2D.Font, new Rectangle(pictureWidth, 0, this.settings.Width - pictureWidth, h), Color.White, false);
         }
 
         /// <summary>A press of a shown prompt's button activates it; true if one took the press.</summary>

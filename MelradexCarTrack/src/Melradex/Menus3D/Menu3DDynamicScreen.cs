@@ -48,7 +48,7 @@ namespace Melradex.Menus3D
             this.settings.Height = screen.Height;
             this.settings.Scale = new Vector3(screen.Width, 8, screen.Height);
             this.settings.ScaleSelected = 0;
-            this.settings.ColorOverriden = Vector3.One;
+            this.settings.ColorOverridden = Vector3.One;
             this.settings.GapPixelStartX = (Menu3DManager.ScreenSize.X - screen.Width) / 2;
         }
 

@@ -23,7 +23,7 @@ namespace Melradex.Menus3D
         /// <summary>Pixels from the left edge of the screen to the left edge of the panel.</summary>
         public int GapPixelStartX { get; set; }
         /// <summary>When set, the panel's colour whether selected or not.</summary>
-        public Vector3? ColorOverriden { get; set; }
+        public Vector3? ColorOverridden { get; set; }
         /// <summary>Draws the item's texture instead of the border and label (inside SpriteBatch.Begin/End).</summary>
         public Action<Menu3DItem> CustomPreRenderCallback { get; set; }
 

@@ -91,17 +91,17 @@ namespace Melradex.Menus3D
 
         /// <param name="itemActivatedCallback">Called with an item's callback id when A activates it.</param>
         /// <param name="screenSize">Size of Texture, in UI pixels.</param>
-        /// <param name="p">X: border width of the panels; Y: pixels from one item to the next.</param>
+        /// <param name="borderWidthAndSlotHeight">X: border width of the panels; Y: pixels from one item to the next.</param>
         /// <param name="itemModel">The panel: its first mesh, X and Z from -0.5 to 0.5, textured on its -Y face.</param>
         /// <param name="pressStartText">Shown until a pad is found (the first menu, focused at start).</param>
         /// <param name="cursorTexture">Marks the selected item.</param>
         /// <param name="sfxCallback">Called when the selection moves or a value changes.</param>
-        public static void LoadContent(Action<int> itemActivatedCallback, Point screenSize, Point p, Model itemModel, string pressStartText, Texture2D cursorTexture, Action sfxCallback)
+        public static void LoadContent(Action<int> itemActivatedCallback, Point screenSize, Point borderWidthAndSlotHeight, Model itemModel, string pressStartText, Texture2D cursorTexture, Action sfxCallback)
         {
             ScreenSize = screenSize;
-            BorderWidth = p.X;
-            SlotHeight = p.Y;
-            ItemHeight = p.Y - 10;
+            BorderWidth = borderWidthAndSlotHeight.X;
+            SlotHeight = borderWidthAndSlotHeight.Y;
+            ItemHeight = borderWidthAndSlotHeight.Y - 10;
             Instance = new Menu3DManager(itemActivatedCallback, itemModel, pressStartText, cursorTexture, sfxCallback);
         }
 
@@ -201,9 +201,9 @@ namespace Melradex.Menus3D
         }
 
         /// <summary>Puts a dark panel, that many items high, behind the right of the screen in that menu.</summary>
-        public void SetAdditionalBackground(int menuID, float f)
+        public void SetAdditionalBackground(int menuID, float itemsHigh)
         {
-            this.menus[menuID].AdditionalBackground = f;
+            this.menus[menuID].AdditionalBackground = itemsHigh;
         }
 
         /// <summary>Where the menu's first item is, as a ratio of the screen height.</summary>
@@ -419,7 +419,7 @@ namespace Melradex.Menus3D
             this.effect.World = this.panelBone * Matrix.CreateScale(s.Scale * scale) * PanelToScreen
                 * Matrix.CreateRotationY(angle) * Matrix.CreateTranslation(centre.X, -centre.Y, 0);
             this.effect.Texture = item.Texture;
-            this.effect.DiffuseColor = s.ColorOverriden ?? Vector3.Lerp(NormalColor, SelectedColor, itemTransition);
+            this.effect.DiffuseColor = s.ColorOverridden ?? Vector3.Lerp(NormalColor, SelectedColor, itemTransition);
             this.effect.Alpha = t;
 
             device.BlendState = BlendState.AlphaBlend;
