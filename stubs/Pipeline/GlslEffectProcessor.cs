@@ -20,10 +20,11 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.Xna.Framework.Content.Pipeline;
+using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Content.Pipeline.Graphics;
 using Microsoft.Xna.Framework.Content.Pipeline.Processors;
 
-namespace StubsPipeline
+namespace Stubs.Pipeline
 {
     /// <summary>Builds an MGFX OpenGL effect from a .glfx GLSL effect source.</summary>
     [ContentProcessor(DisplayName = "GLSL Effect - Stubs")]
@@ -117,8 +118,8 @@ namespace StubsPipeline
                     writer.Write(p.Address != null);
                     if (p.Address != null)
                     {
-                        byte address = (byte)(p.Address == "wrap" ? 0 : 1);
-                        writer.Write(new byte[] { address, address, address, 0, 0, 0, 0, 0 }); // U, V, W, border colour, filter Linear
+                        byte address = (byte)(p.Address == "wrap" ? TextureAddressMode.Wrap : TextureAddressMode.Clamp);
+                        writer.Write(new byte[] { address, address, address, 0, 0, 0, 0, (byte)TextureFilter.Linear }); // U, V, W, border colour, filter
                         writer.Write(4); // max anisotropy
                         writer.Write(0); // max mip level
                         writer.Write(0f); // mip LOD bias
@@ -145,8 +146,9 @@ namespace StubsPipeline
             foreach (Param p in parameters)
             {
                 int columns = p.Type == "texture" ? 0 : p.Type == "float4x4" ? 4 : p.Type.Length > 5 ? p.Type[5] - '0' : 1;
-                writer.Write((byte)(p.Type == "texture" ? 3 : p.Type == "float4x4" ? 2 : columns > 1 ? 1 : 0)); // class
-                writer.Write((byte)(p.Type == "texture" ? 7 : p.Type == "bool" ? 1 : 3)); // type: Texture2D, Bool, Single
+                writer.Write((byte)(p.Type == "texture" ? EffectParameterClass.Object : p.Type == "float4x4" ? EffectParameterClass.Matrix
+                    : columns > 1 ? EffectParameterClass.Vector : EffectParameterClass.Scalar));
+                writer.Write((byte)(p.Type == "texture" ? EffectParameterType.Texture2D : p.Type == "bool" ? EffectParameterType.Bool : EffectParameterType.Single));
                 writer.Write(p.Name);
                 writer.Write(""); // semantic
                 writer.Write(0); // annotations
