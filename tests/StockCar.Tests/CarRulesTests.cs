@@ -25,7 +25,7 @@ namespace StockCar.Tests
         {
             this.fixture.Run(() =>
             {
-                RaceTests.Idle();
+                RaceTests.WaitForWorldStep();
                 foreach (Car c in Car.Items)
                     c.Reset(false, 2);
                 test();
@@ -89,7 +89,7 @@ namespace StockCar.Tests
             this.OnTheGrid(() =>
             {
                 Car leader = Car.Items[RaceLogic.Instance.CarAtRank(0)], follower = Car.Items[RaceLogic.Instance.CarAtRank(2)];
-                float dt = (float)Melradex.MelradexGame.gameTime.ElapsedGameTime.TotalSeconds;
+                float stepSeconds = (float)Melradex.MelradexGame.gameTime.ElapsedGameTime.TotalSeconds;
                 int leaderStep = -1, followerStep = -1, split = -1;
                 for (int s = 0; s < 600 && (leaderStep < 0 || followerStep < 0); s++)
                 {
@@ -103,7 +103,7 @@ namespace StockCar.Tests
                     }
                 }
                 double gap = follower.GetThisSplitTimeInfo(split) - leader.GetThisSplitTimeInfo(split);
-                Assert.InRange(gap, (followerStep - leaderStep - 1) * dt, (followerStep - leaderStep + 1) * dt);
+                Assert.InRange(gap, (followerStep - leaderStep - 1) * stepSeconds, (followerStep - leaderStep + 1) * stepSeconds);
             });
         }
 
@@ -191,7 +191,7 @@ namespace StockCar.Tests
                 // Steering into the slide keeps it going.
                 p.WantedInput.Steer = -1f;
                 Skidmarks.Reset();
-                FieldInfo triangles = typeof(Skidmarks).GetField("primitiveCount", BindingFlags.NonPublic | BindingFlags.Static);
+                FieldInfo primitiveCount = typeof(Skidmarks).GetField("primitiveCount", BindingFlags.NonPublic | BindingFlags.Static);
 
                 for (int s = 0; s < 10; s++)
                 {
@@ -200,8 +200,8 @@ namespace StockCar.Tests
                 }
 
                 Assert.True(p.DriftCurrent > 0f && p.DriftMax >= p.DriftCurrent);
-                int marks = (int)triangles.GetValue(null);
-                Assert.True(marks > 0);
+                int triangleCount = (int)primitiveCount.GetValue(null);
+                Assert.True(triangleCount > 0);
 
                 // A slide after a stretch without one starts a new mark: its first frame joins
                 // onto nothing.
@@ -210,7 +210,7 @@ namespace StockCar.Tests
                 Place(p, 12, 0.5f, 0.8f * p.Specs.MaxSpeed);
                 p.slide = 1.2f;
                 p.Update_SkidInfo();
-                Assert.Equal(marks, (int)triangles.GetValue(null));
+                Assert.Equal(triangleCount, (int)primitiveCount.GetValue(null));
             });
         }
     }

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace StockCar.Tests
 {
-    /// <summary>The first commit's geometry rules that need no game: lines and track areas.</summary>
+    /// <summary>Geometry rules that need no running game: lines and track areas.</summary>
     public class CoreRulesTests
     {
         [Fact]

@@ -40,7 +40,7 @@ namespace StockCar.Tests
             this.Run(this.Start);
             if (!this.FramesUntil(() => MelradexGame.ContentLoadFinished && AvatarCrowd.Ready && CarNumber.Ready, LoadFrameLimit))
                 throw new TimeoutException("the game did not finish loading in " + LoadFrameLimit + " frames: at " + MelradexGame.ContentLoadString);
-            // One more frame: the first loaded frame starts the world step and the demo race.
+            // Two more frames: the first loaded frame starts the world step and the demo race.
             this.Frames(2);
         }
 

@@ -41,7 +41,7 @@ namespace StockCar.Tests
             get { return (List<Keys>)typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null); }
         }
 
-        /// <summary>Holds the key down for a frame, then lets it go.</summary>
+        /// <summary>Holds the key down for two frames, then lets it go for two.</summary>
         void Hold(Keys key)
         {
             this.fixture.Run(() => KeysDown.Add(key));

@@ -19,7 +19,7 @@ namespace StockCar.Tests
         }
 
         /// <summary>Waits for the world step the last frame started (the game's own wait).</summary>
-        internal static void Idle()
+        internal static void WaitForWorldStep()
         {
             while (UpdateThread.UpdateWorldWorking) { }
         }
@@ -29,7 +29,7 @@ namespace StockCar.Tests
         {
             this.fixture.Run(() =>
             {
-                Idle();
+                WaitForWorldStep();
                 Menu3DManager.Instance.Active = true;
                 RaceLogic.Instance.StartRaceDemo();
             });
@@ -61,18 +61,18 @@ namespace StockCar.Tests
         }
 
         /// <summary>
-        /// The race job: from the rolling start (grid order from the start position setting, cars
+        /// A race from the rolling start (grid order from the start position setting, cars
         /// in their lanes) through the laps to the checkered flag, ranks and laps consistent. The
         /// world steps run between frames, as many as the frames would run, so the laps go quickly.
         /// </summary>
         [Fact]
         public void RaceRunsFromTheRollingStartToTheCheckeredFlag()
         {
-            this.fixture.Run(() => { Idle(); StartRace(2); });
+            this.fixture.Run(() => { WaitForWorldStep(); StartRace(2); });
             this.fixture.Frames(2);
             this.fixture.Run(() =>
             {
-                Idle();
+                WaitForWorldStep();
                 RaceLogic race = RaceLogic.Instance;
                 Assert.False(Menu3DManager.Instance.ModeDemo);
                 Assert.True(race.RollingStart);
@@ -99,7 +99,7 @@ namespace StockCar.Tests
             {
                 this.fixture.Run(() =>
                 {
-                    Idle();
+                    WaitForWorldStep();
                     for (int s = 0; s < 150 && !Car.PlayerCar0.FinishedRacingLaps; s++)
                     {
                         DrivePlayer();
@@ -115,7 +115,7 @@ namespace StockCar.Tests
 
             this.fixture.Run(() =>
             {
-                Idle();
+                WaitForWorldStep();
                 RaceLogic race = RaceLogic.Instance;
                 Assert.True(Car.PlayerCar0.FinishedRacingLaps);
                 Assert.Equal(race.LapCount + 1, Car.PlayerCar0.Lap);
@@ -184,11 +184,11 @@ namespace StockCar.Tests
         [Fact]
         public void TheChaseCameraOfADrawnFrameSitsAtTheChase1OffsetFromThePlayersCar()
         {
-            this.fixture.Run(() => { Idle(); StartRace(2); });
+            this.fixture.Run(() => { WaitForWorldStep(); StartRace(2); });
             Assert.True(this.fixture.FramesUntil(() => Car.PlayerCar0.SpeedRatio > 0.5f, 600));
             this.fixture.Run(() =>
             {
-                Idle();
+                WaitForWorldStep();
                 Car p = Car.PlayerCar0;
                 Matrix world = Car.DisplayData.CurrentDraw.WorldNotSuspended[p.ID];
                 Vector3 chase = p.Specs.CamChase1Pos;
@@ -205,12 +205,12 @@ namespace StockCar.Tests
         [Fact]
         public void StoppingBehindAFasterCarBringsTheCautionAndARollingRestart()
         {
-            this.fixture.Run(() => { Idle(); StartRace(0); });
+            this.fixture.Run(() => { WaitForWorldStep(); StartRace(0); });
             Assert.True(this.fixture.FramesUntil(() => !RaceLogic.Instance.RollingStart, 600));
             int lap = 0;
             Assert.True(this.fixture.FramesUntil(() =>
             {
-                Idle();
+                WaitForWorldStep();
                 Car.PlayerCar0.WantedInput.Throttle = 0f;
                 Car.PlayerCar0.WantedInput.Brakes = 1f;
                 lap = Car.PlayerCar0.Lap;
@@ -219,7 +219,7 @@ namespace StockCar.Tests
             Assert.True(this.fixture.FramesUntil(() => RaceLogic.Instance.RollingStart, 900));
             this.fixture.Run(() =>
             {
-                Idle();
+                WaitForWorldStep();
                 Assert.False(RaceLogic.Instance.CautionFlagOut);
                 Assert.All(Car.Items, c => Assert.Equal(lap, c.Lap));
             });

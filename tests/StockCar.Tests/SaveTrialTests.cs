@@ -120,7 +120,7 @@ namespace StockCar.Tests
 
                     // What a new start has before loading.
                     Progression.Instance.ResetWithLoadData(new byte[] { 1, 0, 0, 0, 0, 0, 0, 0 });
-                    race.ResetWithLoadData(new byte[5], new byte[paint.Length]);
+                    race.ResetWithLoadData(new byte[RaceLogic.SizeOfSettingsInBytes], new byte[paint.Length]);
 
                     SaveLoad.Load();
                     Assert.False(Progression.Instance.IsLocked(3));
@@ -241,7 +241,7 @@ namespace StockCar.Tests
                 Activate((int)ItemID.GaragePrevious);
             });
             this.fixture.Frames(1);
-            Assert.Equal(7, this.fixture.Run(() => Car.PlayerCar0.Specs.ID));
+            Assert.Equal(Car.NumberOfDifferentCarModels - 1, this.fixture.Run(() => Car.PlayerCar0.Specs.ID));
 
             // Leaving without taking it puts the player's car back.
             this.fixture.Run(() => Menu3DManager.Instance.HandleInput(Buttons.B, Utils.Input.PressOrRelease.Press));

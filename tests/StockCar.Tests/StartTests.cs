@@ -15,7 +15,7 @@ namespace StockCar.Tests
         }
 
         /// <summary>
-        /// The start job: the fixture drove Main frame by frame until loading finished (within its
+        /// Loading: the fixture drove Main frame by frame until loading finished (within its
         /// frame limit); the load built the track, the 43 cars and the race logic.
         /// </summary>
         [Fact]
