@@ -198,16 +198,16 @@ namespace Melradex.CarTrack
             }
         }
 
-        Renderer labeledTextured;
+        Renderer labelRenderer;
 
         public void DrawLabel(string label, string labelSmall, Color labelColor)
         {
-            this.labeledTextured.DrawLabel(label, labelSmall, labelColor);
+            this.labelRenderer.DrawLabel(label, labelSmall, labelColor);
         }
 
         public override void Draw2D(Vector2 centerPos, float transition)
         {
-            if (this.labeledTextured.UpToDate)
+            if (this.labelRenderer.UpToDate)
             {
                 base.Draw2D(centerPos, transition);
             }
@@ -220,16 +220,16 @@ namespace Melradex.CarTrack
         {
             get
             {
-                if (!this.labeledTextured.UpToDate)
+                if (!this.labelRenderer.UpToDate)
                     return base.FlagTex;
-                return this.labeledTextured.Texture;
+                return this.labelRenderer.Texture;
             }
         }
 
         public FlagAnimatedWithLabel(Texture2D flagTex, double lifetime, int width, int height)
             : base(flagTex, lifetime, width, height)
         {
-            this.labeledTextured = new Renderer(flagTex, width, height);
+            this.labelRenderer = new Renderer(flagTex, width, height);
         }
     }
 }

@@ -581,14 +581,14 @@ namespace Melradex.CarTrack
                 {
                     // A closing pair repeats the start line, so the triangle strip meets itself
                     // and the lap is closed.
-                    Vector3 loadingPointLOW = Areas[0].splineLow.GetByRatio(0);
-                    Vector3 loadingPointHIGH = Areas[0].splineTop.GetByRatio(0);
-                    Vector3 normal = Vector3.Normalize(Vector3.Cross(Areas[0].splineLow.Tangente(0, 0.001f), loadingPointLOW - loadingPointHIGH));
+                    Vector3 startPointLow = Areas[0].splineLow.GetByRatio(0);
+                    Vector3 startPointTop = Areas[0].splineTop.GetByRatio(0);
+                    Vector3 normal = Vector3.Normalize(Vector3.Cross(Areas[0].splineLow.Tangente(0, 0.001f), startPointLow - startPointTop));
                     float v = pointer / textureLength;
                     TrackVertices.Add(new VertexPositionNormalTexture(
-                        loadingPointHIGH, normal, new Vector2(1, v)));
+                        startPointTop, normal, new Vector2(1, v)));
                     TrackVertices.Add(new VertexPositionNormalTexture(
-                        loadingPointLOW, normal, new Vector2(0, v)));
+                        startPointLow, normal, new Vector2(0, v)));
 
                     // There are 24 vertices per cross-section: two sides of six faces, each with
                     // two vertices.

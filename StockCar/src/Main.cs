@@ -355,11 +355,11 @@ namespace StockCar
             renderer.LightDirection = Vector3.Normalize(transform.Backward);
             AvatarAnimation anim = renderIndex == null ? AvatarCrowd.aAnim : AvatarCrowd.AnimClap;
 
-            int animRandomOffsetNormalized = renderIndex == null ? 0 : renderIndex.Value;
+            int animOffsetIndex = renderIndex == null ? 0 : renderIndex.Value;
 
             // Each crowd avatar is phase-shifted by index/renders seconds and wrapped to the clip
             // length, so clapping is out of step. With 20 renders, avatar 5 starts 0.25 s ahead.
-            anim.CurrentPosition = TimeSpan.FromSeconds((gameTime.TotalGameTime.TotalSeconds + (float)animRandomOffsetNormalized / (float)AvatarCrowd.aRenders.Length) % anim.Length.TotalSeconds);
+            anim.CurrentPosition = TimeSpan.FromSeconds((gameTime.TotalGameTime.TotalSeconds + (float)animOffsetIndex / (float)AvatarCrowd.aRenders.Length) % anim.Length.TotalSeconds);
 
             renderer.Draw(anim);
         }
